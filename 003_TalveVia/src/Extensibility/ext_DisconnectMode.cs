@@ -1,0 +1,19 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Runtime.InteropServices;
+
+namespace Extensibility
+{
+    /// <summary>
+    /// The numeric values come from the type library and arrive in OnDisconnection. Keep them
+    /// unchanged.
+    /// </summary>
+    [TypeIdentifier("ac0714f2-3d04-11d1-ae7d-00a0c90f26f4", "Extensibility.ext_DisconnectMode")]
+    [Guid("289E9AF2-4973-11D1-AE81-00A0C90F26F4")]
+    public enum ext_DisconnectMode
+    {
+        ext_dm_HostShutdown = 0,
+        ext_dm_UserClosed = 1,
+        ext_dm_UISetupComplete = 2,
+        ext_dm_SolutionClosed = 3
+    }
+}

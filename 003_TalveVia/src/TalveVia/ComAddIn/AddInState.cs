@@ -1,0 +1,15 @@
+namespace TalveVia.ComAddIn
+{
+    /// <summary>
+    /// Values follow lifecycle order. Faulted comes last and sits outside that sequence.
+    /// </summary>
+    internal enum AddInState
+    {
+        Created = 0,
+        Connecting = 1,
+        Connected = 2,
+        Disconnecting = 3,
+        Disconnected = 4,
+        Faulted = 5
+    }
+}
