@@ -438,9 +438,9 @@ namespace TalveVia.Application.ExcelTools
             /// </summary>
             public string Format(FormulaReferenceMode mode)
             {
-                bool addColumn = mode == FormulaReferenceMode.AbsoluteFormula
+                bool addColumn = mode == FormulaReferenceMode.Absolute
                     || mode == FormulaReferenceMode.RelativeRowAbsoluteColumn;
-                bool addRow = mode == FormulaReferenceMode.AbsoluteFormula
+                bool addRow = mode == FormulaReferenceMode.Absolute
                     || mode == FormulaReferenceMode.AbsoluteRowRelativeColumn;
 
                 // Column ranges take only the column part of the mode, and row ranges only the row

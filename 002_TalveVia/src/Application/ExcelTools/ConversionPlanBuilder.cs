@@ -63,7 +63,7 @@ namespace TalveVia.Application.ExcelTools
                     uniqueUnits.Count))
                 {
                     return FormulaPlanBuildResult.Failure(
-                        new FormulaConversionIssue("OPERATION_CANCELLED", "操作已取消。"));
+                        new[] { new FormulaConversionIssue("OPERATION_CANCELLED", "操作已取消。") });
                 }
 
                 var unit = uniqueUnits[index];
@@ -86,7 +86,7 @@ namespace TalveVia.Application.ExcelTools
                 uniqueUnits.Count))
             {
                 return FormulaPlanBuildResult.Failure(
-                    new FormulaConversionIssue("OPERATION_CANCELLED", "操作已取消。"));
+                    new[] { new FormulaConversionIssue("OPERATION_CANCELLED", "操作已取消。") });
             }
 
             return issues.Count == 0

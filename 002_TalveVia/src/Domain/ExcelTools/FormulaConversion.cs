@@ -142,7 +142,7 @@ namespace TalveVia.Domain.ExcelTools
         /// <summary>
         /// NoFormulas counts as success, since having nothing to convert is not an error.
         /// </summary>
-        public bool Succeeded => Status == FormulaConversionStatus.Applied || Status == FormulaConversionStatus.NoFormulas;
+        public bool Succeeded => Status == FormulaConversionStatus.Succeeded || Status == FormulaConversionStatus.NoFormulas;
         /// <summary>
         /// This includes the incomplete rollback. Use RollbackComplete to know the workbook was
         /// fully restored.

@@ -356,7 +356,7 @@ namespace TalveVia.Application.ExcelTools
         /// </summary>
         private static Excel.Worksheet GetSourceWorksheet(Excel.Workbook workbook, MergeBooksOptions options)
         {
-            if (options.Locator == MergeWorksheetLocator.ByPosition)
+            if (options.Locator == MergeWorksheetLocator.Position)
             {
                 if (options.WorksheetPosition < 1 || options.WorksheetPosition > workbook.Worksheets.Count)
                 {
@@ -383,28 +383,30 @@ namespace TalveVia.Application.ExcelTools
         public void ConvertFormulaType(FormulaReferenceMode mode)
         {
             FormulaConversionResult result = _formulaReferenceConversionService.Convert(mode, ConfirmFormulaConversion);
-            // Statuses that changed nothing or were undone end with a notice. Incomplete
+            // Success and statuses that changed nothing or were undone end with a notice. Failed
             // transactions and unknown statuses throw so the user sees an error.
             switch (result.Status)
             {
-                case FormulaConversionStatus.Cancelled:
+                case FormulaConversionStatus.Succeeded:
+                    _notifier?.Info("公式引用转换完成：已修改 " + result.ChangedCount.ToString(CultureInfo.InvariantCulture) + " 个公式，"
+                        + result.UnchangedCount.ToString(CultureInfo.InvariantCulture) + " 个公式无需变化。", "提示");
                     break;
-                case FormulaConversionStatus.NoFormula:
+                case FormulaConversionStatus.NoFormulas:
                     _notifier?.Info("所选区域没有可转换的公式。", "提示");
                     break;
-                case FormulaConversionStatus.UserDeclined:
+                case FormulaConversionStatus.Cancelled:
                     _notifier?.Info("操作已取消，未修改任何单元格。", "提示");
                     break;
-                case FormulaConversionStatus.RolledBack:
+                case FormulaConversionStatus.CancelledAndRolledBack:
                     _notifier?.Info("操作已取消，已恢复本次修改。", "提示");
                     break;
-                case FormulaConversionStatus.Skipped:
+                case FormulaConversionStatus.Rejected:
                     // This status reads Issues[0], so it expects at least one issue.
                     _notifier?.Warn("未修改任何单元格：" + result.Issues[0].Message + FormatIssueAddress(result.Issues[0]), "警告");
                     break;
-                case FormulaConversionStatus.TransactionIncomplete:
+                case FormulaConversionStatus.FailedAndRolledBack:
                     throw new UserFacingException("转换过程中发生错误，已恢复本次修改。");
-                case FormulaConversionStatus.RestoreIncomplete:
+                case FormulaConversionStatus.FailedAndRollbackIncomplete:
                     throw new UserFacingException("转换失败，部分单元格可能未能恢复。请立即检查工作表并查看日志。");
                 default:
                     throw new UserFacingException("公式引用转换失败，未修改任何单元格。");
@@ -468,7 +470,7 @@ namespace TalveVia.Application.ExcelTools
                 return;
             }
 
-            var operationVerb = wrapperOptions.Operation == FormulaWrapperOperation.Remove ? "清理" : "包裹";
+            var operationVerb = wrapperOptions.Operation == FormulaWrapperOperation.Clear ? "清理" : "包裹";
 
             // 4. 处理 Excel 对象模型更改
             ApplyWrapperChanges(filteredChanges, operationVerb, totalTimer);
@@ -479,7 +481,7 @@ namespace TalveVia.Application.ExcelTools
             var formulaCount = filteredChanges.Count(entry => entry.IsFormula);
             var valueCount = total - formulaCount;
             string finishMsg;
-            if (wrapperOptions.Operation == FormulaWrapperOperation.Remove)
+            if (wrapperOptions.Operation == FormulaWrapperOperation.Clear)
             {
                 finishMsg = $"已成功{operationVerb}了{total.ToString(CultureInfo.InvariantCulture)}个单元格的包裹（其中{formulaCount.ToString(CultureInfo.InvariantCulture)}个公式、{valueCount.ToString(CultureInfo.InvariantCulture)}个值）。";
             }
@@ -497,7 +499,7 @@ namespace TalveVia.Application.ExcelTools
         {
             // The scope turns off screen updating and events for the batch write, and it restores
             // the earlier application state on dispose, including on the throw paths below.
-            using (ExcelApplicationStateScope.Enter(_excel.Application, _logService, suppressScreenUpdating: true, enableEvents: false))
+            using (ExcelApplicationStateScope.Enter(_excel.Application, _logService))
             {
                 this._logService.Info("公式包裹计时 | 阶段=切换手动计算完成 累计=" + clock.ElapsedMilliseconds.ToString() + "ms");
 
@@ -630,6 +632,75 @@ namespace TalveVia.Application.ExcelTools
             catch (System.Runtime.InteropServices.COMException)
             {
                 // Excel may refuse to read back the written range; an unreadable range is not treated as an error.
+            }
+        }
+
+        /// <summary>
+        /// 收集选区内的公式与数值快照。Each area is first narrowed to the used range, and the
+        /// cells scanned across all areas may not exceed FormulaWrapperScanCellLimit. Null means
+        /// there is nothing to wrap, after the user was told so.
+        /// </summary>
+        private FormulaWrapperSnapshot CollectFormulaSnapshot()
+        {
+            Excel.Range selection;
+            try
+            {
+                selection = _excel.ActiveWorkbook == null ? null : _excel.Selection;
+            }
+            catch (InvalidCastException)
+            {
+                selection = null;
+            }
+
+            if (selection == null)
+            {
+                throw new UserFacingException("请先选择需要处理的单元格区域。");
+            }
+
+            var snapshot = new FormulaWrapperSnapshot();
+            long scannedCells = 0;
+            foreach (Excel.Range area in selection.Areas)
+            {
+                var scanArea = IntersectWithUsedRange(area);
+                if (scanArea == null)
+                {
+                    continue;
+                }
+
+                scannedCells += Convert.ToInt64(scanArea.Cells.CountLarge, CultureInfo.InvariantCulture);
+                if (scannedCells > FormulaWrapperScanCellLimit)
+                {
+                    throw new UserFacingException("所选区域包含的单元格超过 " + FormulaWrapperScanCellLimit.ToString(CultureInfo.InvariantCulture) + " 个，请缩小选区后再试。");
+                }
+
+                ReadFormulaCellsInto(scanArea, snapshot);
+                ReadConstantCellsInto(scanArea, snapshot);
+            }
+
+            if (snapshot.Items.Count == 0)
+            {
+                _notifier?.Info("所选区域没有可处理的公式或值。", "提示");
+                return null;
+            }
+
+            return snapshot;
+        }
+
+        /// <summary>
+        /// SpecialCells results are often several areas; each is read as one rectangle.
+        /// </summary>
+        private static void ReadAreaContentInto(Excel.Range cells, FormulaWrapperSnapshot snapshot, bool isFormula)
+        {
+            foreach (Excel.Range rect in cells.Areas)
+            {
+                try
+                {
+                    ReadRectContentInto(rect, snapshot, isFormula);
+                }
+                finally
+                {
+                    Release(rect);
+                }
             }
         }
 
@@ -1240,7 +1311,7 @@ namespace TalveVia.Application.ExcelTools
                 return;
             }
 
-            if (ribbonAction == WorkbookDiagnosticRibbonAction.Suppress)
+            if (ribbonAction == WorkbookDiagnosticRibbonAction.NoOp)
             {
                 return;
             }

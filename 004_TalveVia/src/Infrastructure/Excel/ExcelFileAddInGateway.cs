@@ -1,6 +1,7 @@
 namespace TalveVia.Infrastructure.Excel;
 
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using TalveVia.Application.AddIns;
@@ -14,6 +15,72 @@ public sealed class ExcelFileAddInGateway : IExcelFileAddInGateway
     public ExcelFileAddInGateway(Application application)
     {
         _application = application ?? throw new ArgumentNullException(nameof(application));
+    }
+
+    /// <summary>
+    /// Lists Excel's .xla, .xlam and .xll add-ins. An add-in whose Installed state cannot be read
+    /// is kept with the error.
+    /// </summary>
+    public IReadOnlyList<ExcelFileAddInInfo> ReadAll()
+    {
+        var result = new List<ExcelFileAddInInfo>();
+        var addIns = _application.AddIns;
+        try
+        {
+            foreach (AddIn addIn in addIns)
+            {
+                try
+                {
+                    var fullName = ReadSafely(() => addIn.FullName);
+                    if (!TryGetKind(fullName, out var kind)) continue;
+                    string accessError = null;
+                    var installed = false;
+                    try { installed = addIn.Installed; }
+                    catch (Exception ex) { accessError = ex.Message; }
+                    result.Add(CreateInfo(ReadSafely(() => addIn.Name), fullName, kind, installed, ReadSafely(() => addIn.IsOpen), accessError));
+                }
+                finally
+                {
+                    Release(addIn);
+                }
+            }
+        }
+        finally
+        {
+            Release(addIns);
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// Matches FullName ignoring case; an add-in Excel does not list throws.
+    /// </summary>
+    public void SetInstalled(string fullName, bool installed)
+    {
+        var addIns = _application.AddIns;
+        try
+        {
+            foreach (AddIn addIn in addIns)
+            {
+                try
+                {
+                    if (string.Equals(ReadSafely(() => addIn.FullName), fullName, StringComparison.OrdinalIgnoreCase))
+                    {
+                        addIn.Installed = installed;
+                        return;
+                    }
+                }
+                finally
+                {
+                    Release(addIn);
+                }
+            }
+        }
+        finally
+        {
+            Release(addIns);
+        }
+        throw new InvalidOperationException("Excel 文件加载项列表中没有该加载项：" + fullName);
     }
 
     public void Refresh()
