@@ -190,7 +190,7 @@ namespace TalveVia.Application.ExcelTools
                 problem,
                 issues.Select(issue => issue.Location).Concat(actions.SelectMany(action => action.AffectedParts)),
                 recommendations,
-                actions.Count > 0 ? WorkbookAutoRepairAvailability.Available : WorkbookAutoRepairAvailability.UnavailableDiagnosticOnly,
+                actions.Count > 0 ? WorkbookAutoRepairAvailability.Available : WorkbookAutoRepairAvailability.Unavailable,
                 string.Empty,
                 repairOptions,
                 issues);
