@@ -5,7 +5,7 @@ namespace TalveVia.ComAddIn
     /// </summary>
     internal enum AddInState
     {
-        Created = 0,
+        NotInitialized = 0,
         Connecting = 1,
         Connected = 2,
         Disconnecting = 3,
