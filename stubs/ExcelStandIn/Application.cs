@@ -13,8 +13,7 @@ namespace Microsoft.Office.Interop.Excel
     public enum XlCalculation
     {
         xlCalculationAutomatic = -4105,
-        xlCalculationManual = -4135,
-        xlCalculationSemiautomatic = 2
+        xlCalculationManual = -4135
     }
 
     public enum XlSheetVisibility
@@ -111,8 +110,6 @@ namespace Microsoft.Office.Interop.Excel
         {
             _application = application;
         }
-
-        public int Count => Items.Count;
 
         /// <summary>
         /// A file path gives a new unsaved workbook based on that file ("Report.xlsx" gives
@@ -303,19 +300,9 @@ namespace Microsoft.Office.Interop.Excel
         public int Count => _workbook.Book.Worksheets.Count;
 
         /// <summary>
-        /// A 1-based position or a sheet name.
+        /// 1-based.
         /// </summary>
-        public Worksheet this[object Index]
-        {
-            get
-            {
-                var items = Items();
-                var found = Index is string name
-                    ? items.FirstOrDefault(sheet => string.Equals(sheet.Name, name, StringComparison.OrdinalIgnoreCase))
-                    : items.ElementAtOrDefault(Convert.ToInt32(Index) - 1);
-                return found ?? throw Application.Error("下标越界: " + Index);
-            }
-        }
+        public Worksheet this[object Index] => Items().ElementAtOrDefault(Convert.ToInt32(Index) - 1) ?? throw Application.Error("下标越界: " + Index);
 
         public IEnumerator GetEnumerator()
         {
@@ -340,8 +327,6 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         public Application Application => Workbook.Application;
-
-        public object Parent => Workbook;
 
         /// <summary>
         /// An invalid or duplicate name throws.

@@ -125,10 +125,7 @@ namespace Microsoft.Office.Core
     public enum MsoTriState
     {
         msoTrue = -1,
-        msoFalse = 0,
-        msoCTrue = 1,
-        msoTriStateMixed = -2,
-        msoTriStateToggle = -3
+        msoFalse = 0
     }
 
     public sealed class CustomXMLParts : Microsoft.Office.Interop.Excel.ComCollection<object>
@@ -143,14 +140,11 @@ namespace Microsoft.Office.Core
         private const string AddInsPath = @"Software\Microsoft\Office\Excel\Addins";
 
         /// <summary>
-        /// A 1-based position or a ProgId.
+        /// 1-based.
         /// </summary>
         public COMAddIn Item(ref object Index)
         {
-            var progId = Index as string;
-            return progId != null
-                ? Items.First(item => string.Equals(item.ProgId, progId, StringComparison.OrdinalIgnoreCase))
-                : Items[Convert.ToInt32(Index) - 1];
+            return Items[Convert.ToInt32(Index) - 1];
         }
 
         /// <summary>

@@ -358,10 +358,6 @@ namespace Microsoft.Office.Interop.Excel
             _items = items;
         }
 
-        public int Count => _items.Count;
-
-        public Range this[int Index] => _items[Index - 1];
-
         public IEnumerator GetEnumerator()
         {
             return _items.GetEnumerator();
@@ -379,7 +375,6 @@ namespace Microsoft.Office.Interop.Excel
 
         public object Bold
         {
-            get => _range.EachCell().First().Style.Font.Bold;
             set
             {
                 foreach (var cell in _range.EachCell())
