@@ -221,7 +221,7 @@ namespace TalveVia.Infrastructure.Registry
                 comDiagnostic = manifest.Diagnostic;
                 comOk = manifest.Kind == ComAddInManifestKind.LocalFile
                     ? manifest.LocalFileExists == true
-                    : manifest.Kind == ComAddInManifestKind.HttpsReference || manifest.Kind == ComAddInManifestKind.AbsoluteReference;
+                    : manifest.Kind == ComAddInManifestKind.Web || manifest.Kind == ComAddInManifestKind.NetworkShare;
             }
             else
             {

@@ -138,8 +138,8 @@ public sealed class ComAddInManagementService : IComAddInManagementService
                 userRegistrationExists: false,
                 machineLoadBehavior: null,
                 userLoadBehavior: null,
-                hasManifest: false,
-                diagnostic: "Excel 当前能够识别该加载项，但未找到当前架构下的 Addins 注册项。");
+                registrationComplete: false,
+                registrationDiagnostic: "Excel 当前能够识别该加载项，但未找到当前架构下的 Addins 注册项。");
             items.Add(new ComAddInInfo(
                 placeholder,
                 state,

@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using TalveVia.Abstractions;
+using TalveVia.Domain.Updates;
 
 namespace TalveVia.Application.Updates
 {
@@ -208,7 +209,7 @@ namespace TalveVia.Application.Updates
             // block that releases the flag.
             try
             {
-                if (_windowDialog.ShowUpdateAvailable(result.Manifest, result.CurrentVersionText) != UpdateAction.Update)
+                if (_windowDialog.ShowUpdateAvailable(result.Manifest, result.CurrentVersionText) != UpdateUserChoice.Update)
                 {
                     _logService.Info("用户选择稍后提醒更新 | RemoteVersion=" + result.Manifest.VersionText);
                     return;
