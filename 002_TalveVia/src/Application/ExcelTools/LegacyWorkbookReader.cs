@@ -253,10 +253,10 @@ namespace TalveVia.Application.ExcelTools
             if (data.Length < 8) return;
             uint offset = LegacyBiffRecordReader.ReadUInt32(data, 0);
             ushort grbit = LegacyBiffRecordReader.ReadUInt16(data, 4);
-            // The low two bits give the sheet type and the next three give the hidden state. The
+            // The low two bits give the hidden state and the high byte gives the sheet type. The
             // name length byte counts characters, not bytes.
-            int type = grbit & 0x03;
-            int hiddenState = (grbit >> 2) & 0x07;
+            int hiddenState = grbit & 0x03;
+            int type = grbit >> 8;
             byte nameLength = data[6];
             string name;
             // BIFF8 names carry an option byte at 7 before the characters. Older names start at 7,
@@ -270,7 +270,7 @@ namespace TalveVia.Application.ExcelTools
             {
                 name = model.StringEncoding.GetString(data, 7, Math.Min(nameLength, data.Length - 7));
             }
-            sheets.Add(new LegacySheetInfo(name, hiddenState, type, offset, sheets.Count));
+            sheets.Add(new LegacySheetInfo(name, type, hiddenState, offset, sheets.Count));
         }
 
         private static void ParseName(LegacyBiffLogicalRecord record, LegacyWorkbookModel model, IList<LegacyDefinedName> names)
