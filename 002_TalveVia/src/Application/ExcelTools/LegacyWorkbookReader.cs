@@ -374,15 +374,18 @@ namespace TalveVia.Application.ExcelTools
                 supbooks.Add(new LegacySupbook(supbookIndex, 0, string.Empty, 0));
                 return;
             }
-            byte addInFlag = data[2];
-            if (addInFlag == 1)
+            // The u16 after the sheet count is 0x0401 for the workbook's own SUPBOOK and 0x3A01
+            // for add-in functions; any other value is the character count of an external
+            // workbook's path, whose option byte follows.
+            ushort marker = data.Length >= 4 ? LegacyBiffRecordReader.ReadUInt16(data, 2) : (ushort)0;
+            if (marker != 0x0401 && marker != 0x3A01 && data.Length >= 5)
             {
-                string url = ReadSupbookString(data, 3, model.StringEncoding);
+                string url = ReadUnicodeString(data, 5, marker, data[4], model.StringEncoding);
                 supbooks.Add(new LegacySupbook(supbookIndex, 1, url, sheetCount));
             }
             else
             {
-                supbooks.Add(new LegacySupbook(supbookIndex, addInFlag, string.Empty, sheetCount));
+                supbooks.Add(new LegacySupbook(supbookIndex, marker == 0x3A01 ? 2 : 0, string.Empty, sheetCount));
             }
         }
 
@@ -754,14 +757,6 @@ namespace TalveVia.Application.ExcelTools
             // UTF-8.
             if (e.CodePage == 1200 || e.CodePage == 1201) return Encoding.GetEncoding(1252);
             return e;
-        }
-
-        private static string ReadSupbookString(byte[] data, int offset, Encoding encoding)
-        {
-            if (offset + 2 > data.Length) return string.Empty;
-            byte cch = data[offset];
-            byte grbit = data[offset + 1];
-            return ReadUnicodeString(data, offset + 2, cch, grbit, encoding);
         }
 
         internal static Encoding ResolveEncoding(int codePage)
