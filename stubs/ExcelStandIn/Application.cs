@@ -111,6 +111,8 @@ namespace Microsoft.Office.Interop.Excel
             _application = application;
         }
 
+        public int Count => Items.Count;
+
         /// <summary>
         /// A file path gives a new unsaved workbook based on that file ("Report.xlsx" gives
         /// "Report1"); anything else gives a new workbook with one empty sheet.
