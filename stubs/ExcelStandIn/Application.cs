@@ -34,7 +34,7 @@ namespace Microsoft.Office.Interop.Excel
         xlWBATWorksheet = -4167
     }
 
-    public class Application
+    public sealed class Application
     {
         public Application()
         {
@@ -101,7 +101,7 @@ namespace Microsoft.Office.Interop.Excel
         }
     }
 
-    public class Workbooks : IEnumerable
+    public sealed class Workbooks : IEnumerable
     {
         private readonly Application _application;
         internal readonly List<Workbook> Items = new List<Workbook>();
@@ -188,7 +188,7 @@ namespace Microsoft.Office.Interop.Excel
         }
     }
 
-    public class Workbook
+    public sealed class Workbook
     {
         internal readonly XLWorkbook Book;
         private readonly Dictionary<IXLWorksheet, Worksheet> _sheets = new Dictionary<IXLWorksheet, Worksheet>();
@@ -290,7 +290,7 @@ namespace Microsoft.Office.Interop.Excel
         }
     }
 
-    public class Sheets : IEnumerable
+    public sealed class Sheets : IEnumerable
     {
         private readonly Workbook _workbook;
 
@@ -317,7 +317,7 @@ namespace Microsoft.Office.Interop.Excel
         }
     }
 
-    public class Worksheet
+    public sealed class Worksheet
     {
         internal readonly IXLWorksheet Sheet;
         internal readonly Workbook Workbook;

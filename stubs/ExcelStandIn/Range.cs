@@ -24,7 +24,7 @@ namespace Microsoft.Office.Interop.Excel
         public Range this[object First, object Second = null] => _get(First, Second);
     }
 
-    public class Range
+    public sealed class Range
     {
         private enum Counting
         {
