@@ -40,7 +40,7 @@ public sealed class WindowsComAddInManifestInspector
                 || string.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase))
             {
                 // Remote locations are never fetched, so existence stays null.
-                return Create(machine, user, uri.AbsoluteUri, ComAddInManifestKind.WebDeployment, usesLocalInstall,
+                return Create(machine, user, uri.AbsoluteUri, ComAddInManifestKind.Web, usesLocalInstall,
                     null, "VSTO Web 部署清单已注册；为避免网络访问，未主动验证远程地址。");
             }
             // file URIs store LocalPath, so the location is kept as a plain path.
@@ -68,7 +68,7 @@ public sealed class WindowsComAddInManifestInspector
         // Only local files are checked on disk. File.Exists returns false instead of throwing on
         // invalid or inaccessible paths.
         bool exists = File.Exists(location);
-        return Create(machine, user, location, ComAddInManifestKind.ClickOnceOrLocalFile,
+        return Create(machine, user, location, ComAddInManifestKind.LocalFile,
             usesLocalInstall, exists, exists ? "VSTO 本地部署清单存在。" : "VSTO 本地部署清单文件不存在。");
     }
 

@@ -213,7 +213,7 @@ namespace TalveVia.Infrastructure.Registry
             bool comOk;
             string comDiagnostic;
             // When a manifest is present, the manifest decides: a local file must exist (null
-            // counts as missing), while https or absolute references pass without a check, and any
+            // counts as missing), while web or network-share references pass without a check, and any
             // other kind fails. Without a manifest, the ProgID to CLSID to server chain is
             // checked.
             if (manifest.HasManifest)
@@ -221,7 +221,7 @@ namespace TalveVia.Infrastructure.Registry
                 comDiagnostic = manifest.Diagnostic;
                 comOk = manifest.Kind == ComAddInManifestKind.LocalFile
                     ? manifest.LocalFileExists == true
-                    : manifest.Kind == ComAddInManifestKind.HttpsReference || manifest.Kind == ComAddInManifestKind.AbsoluteReference;
+                    : manifest.Kind == ComAddInManifestKind.Web || manifest.Kind == ComAddInManifestKind.NetworkShare;
             }
             else
             {

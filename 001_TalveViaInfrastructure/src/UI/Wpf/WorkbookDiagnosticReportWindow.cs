@@ -201,7 +201,7 @@ namespace TalveVia.Infrastructure.UI.Wpf
                         _viewModel.Report,
                         outputPath,
                         progress,
-                        WorkbookValidationMode.Save,
+                        WorkbookValidationMode.TargetedWithFallback,
                         cts.Token),
                     cts.Token,
                     TaskCreationOptions.None,
@@ -315,7 +315,7 @@ namespace TalveVia.Infrastructure.UI.Wpf
         {
             try
             {
-                if (_currentResult == null || _currentResult.Status != WorkbookRepairStatus.Completed || !File.Exists(_currentResult.OutputPath)) return;
+                if (_currentResult == null || _currentResult.Status != WorkbookRepairStatus.Succeeded || !File.Exists(_currentResult.OutputPath)) return;
                 string target;
                 if (!_filePicker.TryPickRepairOutput(_displaySourcePath, out target)) return;
                 _artifactStore.SaveAs(_currentResult.OutputPath, target);
@@ -335,7 +335,7 @@ namespace TalveVia.Infrastructure.UI.Wpf
 
         private void ResultOpenFile_Click(object sender, RoutedEventArgs e)
         {
-            if (_currentResult == null || _currentResult.Status != WorkbookRepairStatus.Completed || !File.Exists(_currentResult.OutputPath)) return;
+            if (_currentResult == null || _currentResult.Status != WorkbookRepairStatus.Succeeded || !File.Exists(_currentResult.OutputPath)) return;
             try
             {
                 var outputPath = _currentResult.OutputPath;

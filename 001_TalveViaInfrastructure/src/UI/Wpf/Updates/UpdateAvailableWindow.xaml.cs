@@ -7,8 +7,8 @@ using TalveVia.Infrastructure.UI.Wpf;
 
 /// <summary>
 /// 发现新版本的模态弹窗。
-/// 用户可选择"下载并更新"（返回 <see cref="UpdateUserChoice.DownloadAndInstall"/>）
-/// 或"稍后提醒"（返回 <see cref="UpdateUserChoice.RemindLater"/>）。
+/// 用户可选择"下载并更新"（返回 <see cref="UpdateUserChoice.Update"/>）
+/// 或"稍后提醒"（返回 <see cref="UpdateUserChoice.Later"/>）。
 /// </summary>
 public partial class UpdateAvailableWindow : TalveViaWindow
 {
@@ -52,7 +52,7 @@ public partial class UpdateAvailableWindow : TalveViaWindow
     {
         // Choice is set before DialogResult, which closes the dialog, so it is ready when
         // ShowDialog returns.
-        Choice = UpdateUserChoice.DownloadAndInstall;
+        Choice = UpdateUserChoice.Update;
         DialogResult = true;
     }
 
@@ -60,7 +60,7 @@ public partial class UpdateAvailableWindow : TalveViaWindow
     private void OnLater(object sender, RoutedEventArgs e)
     {
         // Closing the window any other way leaves Choice at its default enum value.
-        Choice = UpdateUserChoice.RemindLater;
+        Choice = UpdateUserChoice.Later;
         DialogResult = false;
     }
 }

@@ -115,15 +115,15 @@ public sealed class UpdateDownloadViewModel : ViewModelBase
     {
         switch (outcome.Kind)
         {
-            case UpdateDownloadKind.Completed:
+            case UpdateDownloadKind.Succeeded:
                 StatusText = "下载完成，校验通过";
                 break;
-            case UpdateDownloadKind.Canceled:
+            case UpdateDownloadKind.Cancelled:
                 StatusText = "下载已取消";
                 break;
             default: // Failed
                 StatusText = "下载未完成";
-                // Only failures show detail. Completed and Canceled leave DetailText unchanged.
+                // Only failures show detail. Succeeded and Cancelled leave DetailText unchanged.
                 DetailText = outcome.Message;
                 break;
         }

@@ -89,12 +89,12 @@ public partial class UpdateDownloadWindow : TalveViaWindow
 
         switch (outcome.Kind)
         {
-            case UpdateDownloadKind.Completed:
+            case UpdateDownloadKind.Succeeded:
                 // Set before DialogResult so callers can read it once ShowDialog returns true.
                 InstallerPath = outcome.InstallerPath;
                 DialogResult = true;
                 break;
-            case UpdateDownloadKind.Canceled:
+            case UpdateDownloadKind.Cancelled:
                 DialogResult = false;
                 break;
             default:

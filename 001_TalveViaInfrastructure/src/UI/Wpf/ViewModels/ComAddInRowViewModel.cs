@@ -172,7 +172,7 @@ namespace TalveVia.Infrastructure.UI.Wpf.ViewModels
                     var architecture = FileInfo.Architecture == ExcelFileAddInArchitecture.X86
                         ? " · x86"
                         : FileInfo.Architecture == ExcelFileAddInArchitecture.X64 ? " · x64" : string.Empty;
-                    var kind = FileInfo.Kind == ExcelFileAddInKind.NativeXll
+                    var kind = FileInfo.Kind == ExcelFileAddInKind.Xll
                         ? "XLL 原生加载项"
                         : FileInfo.Kind == ExcelFileAddInKind.Xlam ? "Excel XLAM 加载项" : "Excel XLA 加载项";
                     return kind + architecture;
@@ -182,11 +182,11 @@ namespace TalveVia.Infrastructure.UI.Wpf.ViewModels
                 if (!manifest.HasManifest) return "传统 COM";
                 switch (manifest.Kind)
                 {
-                    case ComAddInManifestKind.LocalManifest:
+                    case ComAddInManifestKind.LocalFile:
                         return manifest.UsesLocalInstall ? "VSTO · 本地安装" : "VSTO · 本地清单";
-                    case ComAddInManifestKind.NetworkManifest:
+                    case ComAddInManifestKind.NetworkShare:
                         return "VSTO · 网络共享";
-                    case ComAddInManifestKind.WebManifest:
+                    case ComAddInManifestKind.Web:
                         return "VSTO · Web 部署";
                     default:
                         return "VSTO · 未知位置";

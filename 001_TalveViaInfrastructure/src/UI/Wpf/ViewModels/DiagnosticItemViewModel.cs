@@ -66,11 +66,11 @@ public sealed class DiagnosticItemViewModel : ViewModelBase
     {
         // A null result leaves any earlier status and detail as they were.
         if (result == null) return;
-        // Any status other than Resolved or PartiallyResolved is shown as still present.
+        // Any status other than Resolved or ExpectedResidual is shown as still present.
         _repairStatus = result.Status switch
         {
             WorkbookDiagnosticValidationStatus.Resolved => "已解决",
-            WorkbookDiagnosticValidationStatus.PartiallyResolved => "部分处理",
+            WorkbookDiagnosticValidationStatus.ExpectedResidual => "部分处理",
             _ => "仍存在",
         };
         _repairDetail = result.Detail;
@@ -86,8 +86,8 @@ public sealed class DiagnosticItemViewModel : ViewModelBase
     internal static string GetSeverityText(DiagnosticSeverity severity) => severity switch
     {
         DiagnosticSeverity.Critical => "严重",
-        DiagnosticSeverity.Warning => "错误",
-        DiagnosticSeverity.Attention => "需关注",
+        DiagnosticSeverity.Error => "错误",
+        DiagnosticSeverity.Warning => "需关注",
         _ => "信息",
     };
 }
@@ -130,7 +130,7 @@ public sealed class DiagnosticRepairOptionViewModel : ViewModelBase
     /// <summary>是否存在高风险。</summary>
     public bool IsHighRisk => Source.Action.RiskLevel == WorkbookRepairRiskLevel.HighRisk;
     /// <summary>是否含可保值有损风险。</summary>
-    public bool IsValuePreserving => Source.Action.RiskLevel == WorkbookRepairRiskLevel.LossyPreservingValues;
+    public bool IsValuePreserving => Source.Action.RiskLevel == WorkbookRepairRiskLevel.ValuePreserving;
 
     /// <summary>是否被选中执行。</summary>
     public bool IsSelected
@@ -171,7 +171,7 @@ public sealed class DiagnosticRepairOptionViewModel : ViewModelBase
     {
         WorkbookRepairRiskLevel.Lossless => "无损",
         WorkbookRepairRiskLevel.LowRisk => "低风险",
-        WorkbookRepairRiskLevel.LossyPreservingValues => "有损可保值",
+        WorkbookRepairRiskLevel.ValuePreserving => "有损可保值",
         _ => "高风险",
     };
 }
@@ -185,9 +185,9 @@ public sealed class WorkbookRepairResultViewModel
     public WorkbookRepairResultViewModel(WorkbookRepairResult result)
     {
         Result = result;
-        // Only Validated counts as success. A null result gives IsSuccess false and the title
+        // Only Succeeded counts as success. A null result gives IsSuccess false and the title
         // "修复未完成".
-        IsSuccess = result != null && result.Status == WorkbookRepairStatus.Validated;
+        IsSuccess = result != null && result.Status == WorkbookRepairStatus.Succeeded;
         // ValidationFailed is tested first so it gets its own title, even though IsSuccess is also
         // false for it.
         Title = result != null && result.Status == WorkbookRepairStatus.ValidationFailed

@@ -164,7 +164,7 @@ namespace TalveVia.Infrastructure.UI.Wpf.ViewModels
         {
             // The operation is set before RequestClose, so a close handler that reads Result sees
             // it.
-            _operation = FormulaWrapperOperation.Add;
+            _operation = FormulaWrapperOperation.Apply;
             RequestClose(true);
         }
 
