@@ -38,7 +38,17 @@ namespace ExcelHost
 
             // COM activation: the class whose ProgId the registry names, from the add-in assembly.
             var addInAssembly = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TalveVia.Desktop.dll"));
-            var addInType = addInAssembly.GetTypes().Single(type =>
+            // The WPF window types can't load under Mono; the add-in class is among those that do.
+            Type[] types;
+            try
+            {
+                types = addInAssembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException exception)
+            {
+                types = exception.Types.Where(type => type != null).ToArray();
+            }
+            var addInType = types.Single(type =>
                 type.GetCustomAttributes(typeof(ProgIdAttribute), false).Cast<ProgIdAttribute>().Any(attribute => attribute.Value == ProgId));
             object addIn = Activator.CreateInstance(addInType);
 

@@ -28,8 +28,7 @@ namespace TalveVia.Tests
             var book = excel.Workbooks.Add();
             book.Worksheets[1].Name = "Data";
             Array custom = new object[0];
-            object addIn = Activator.CreateInstance(AddIn.GetTypes().Single(type =>
-                type.GetCustomAttributes(typeof(System.Runtime.InteropServices.ProgIdAttribute), false).Length > 0));
+            object addIn = Activator.CreateInstance(AddIn.GetType("TalveVia.ComAddIn.ComEntryPoint"));
 
             Call(addIn, "OnConnection", excel, Enum.ToObject(AddIn.GetType("Extensibility.ext_ConnectMode"), 1), addIn, custom);
             Call(addIn, "OnStartupComplete", custom);
