@@ -52,9 +52,11 @@ namespace TalveVia.Tests
         [Fact]
         public async Task AddInManagerLoadsRegistryRowsSavesALoadBehaviorAndRemovesOnlyAfterConfirmation()
         {
-            string progId = "TalveViaWpfTest.AddIn" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            string keyPath = @"Software\Microsoft\Office\Excel\Addins\" + progId;
-            using (var key = Registry.CurrentUser.CreateSubKey(keyPath))
+            string suffix = Guid.NewGuid().ToString("N").Substring(0, 8);
+            string kept = "TalveViaWpfTest.Kept" + suffix;
+            string invalid = "TalveViaWpfTest.Invalid" + suffix;
+            const string AddInsPath = @"Software\Microsoft\Office\Excel\Addins\";
+            using (var key = Registry.CurrentUser.CreateSubKey(AddInsPath + kept))
             {
                 key.SetValue("FriendlyName", "测试加载项");
                 key.SetValue("LoadBehavior", 3);
@@ -68,36 +70,38 @@ namespace TalveVia.Tests
                     "TalveVia.ExcelAddIn");
                 bool confirm = false;
                 var viewModel = new ComAddInManagerViewModel(service, row => confirm);
-                Func<ComAddInRowViewModel> findRow = () => viewModel.AddIns.SingleOrDefault(row =>
+                Func<string, ComAddInRowViewModel> findRow = progId => viewModel.AddIns.SingleOrDefault(row =>
                     string.Equals(row.Identity, progId, StringComparison.OrdinalIgnoreCase));
 
                 await viewModel.RefreshAsync();
-                Assert.Equal(3, findRow().SelectedUserLoadBehavior);
+                Assert.Equal(3, findRow(kept).SelectedUserLoadBehavior);
                 Assert.False(viewModel.HasChanges);
-
-                findRow().SelectedUserLoadBehavior = 8;
+                findRow(kept).SelectedUserLoadBehavior = 8;
                 Assert.True(viewModel.HasChanges);
                 viewModel.SaveCommand.Execute(null);
                 await viewModel.RefreshAsync();
-                Assert.Equal(8, findRow().SelectedUserLoadBehavior);
+                Assert.Equal(8, findRow(kept).SelectedUserLoadBehavior);
                 Assert.False(viewModel.HasChanges);
 
-                // Registered for the current user only and unknown to Excel, so it is invalid.
-                viewModel.SelectedAddIn = findRow();
+                // Registered after Excel read its add-ins, so Excel does not know it: invalid.
+                Registry.CurrentUser.CreateSubKey(AddInsPath + invalid).Dispose();
+                await viewModel.RefreshAsync();
+                viewModel.SelectedAddIn = findRow(invalid);
                 Assert.True(viewModel.CanRemoveSelected);
                 viewModel.RemoveCommand.Execute(null);
                 await viewModel.RefreshAsync();
-                Assert.NotNull(findRow());
+                Assert.NotNull(findRow(invalid));
 
                 confirm = true;
-                viewModel.SelectedAddIn = findRow();
+                viewModel.SelectedAddIn = findRow(invalid);
                 viewModel.RemoveCommand.Execute(null);
                 await viewModel.RefreshAsync();
-                Assert.Null(findRow());
+                Assert.Null(findRow(invalid));
             }
             finally
             {
-                Registry.CurrentUser.DeleteSubKeyTree(keyPath, false);
+                Registry.CurrentUser.DeleteSubKeyTree(AddInsPath + kept, false);
+                Registry.CurrentUser.DeleteSubKeyTree(AddInsPath + invalid, false);
             }
         }
 
@@ -110,18 +114,19 @@ namespace TalveVia.Tests
             {
                 var report = new WorkbookOfflineDiagnosisRunner().Diagnose(path, "名称.xlsx", path, true, null, CancellationToken.None);
                 var viewModel = new WorkbookDiagnosticReportViewModel(report);
-
                 Assert.Equal("名称.xlsx", viewModel.WorkbookName);
                 Assert.Equal("离线文件诊断（未调用 Office）", viewModel.SourceDescription);
-                var broken = viewModel.DefinedNameItems.Single(item => item.Code == "BROKEN_DEFINED_NAMES");
-                var invalid = viewModel.DefinedNameItems.Single(item => item.Code == "INVALID_DEFINED_NAMES");
-                // Warning reads "needs attention" and Error reads "error".
-                Assert.Equal("需关注", broken.Severity);
-                Assert.Equal("错误", invalid.Severity);
-                Assert.True(viewModel.Anchors.Single(anchor => anchor.TargetName == "AnchorDefinedNames").IsVisible);
-                Assert.False(viewModel.Anchors.Single(anchor => anchor.TargetName == "AnchorStyles").IsVisible);
-                Assert.Equal(viewModel.DiagnosticItems.Count, viewModel.DefinedNameItems.Count + viewModel.ExternalLinkItems.Count
-                    + viewModel.PackageItems.Count + viewModel.StyleItems.Count + viewModel.PerformanceItems.Count + viewModel.OtherItems.Count);
+                // The broken name is a Warning, shown as "needs attention"; the missing relationship
+                // target is an Error.
+                Assert.Equal("需关注", viewModel.DefinedNameItems.Single().Severity);
+                Assert.Equal("错误", viewModel.PackageItems.Single().Severity);
+                Assert.Empty(viewModel.StyleItems);
+                Assert.Equal(new[] { "AnchorDefinedNames", "AnchorPackage", "AnchorSize" },
+                    viewModel.Anchors.Where(anchor => anchor.IsVisible).Select(anchor => anchor.TargetName));
+                Assert.True(viewModel.CanExecuteRepair);
+                Assert.Equal(
+                    viewModel.SelectedOptions.Select(option => option.Code).OrderBy(code => code),
+                    viewModel.CreateSelectedPlan().Actions.Select(action => action.Code).OrderBy(code => code));
             }
             finally
             {
@@ -176,11 +181,12 @@ namespace TalveVia.Tests
                 Add(archive, "xl/workbook.xml",
                     "<workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\">" +
                     "<sheets><sheet name=\"Sheet1\" sheetId=\"1\" r:id=\"rId1\"/></sheets>" +
-                    "<definedNames><definedName name=\"Broken\">#REF!</definedName><definedName name=\"1bad\">Sheet1!$A$1</definedName></definedNames>" +
+                    "<definedNames><definedName name=\"Broken\">#REF!</definedName></definedNames>" +
                     "</workbook>");
                 Add(archive, "xl/_rels/workbook.xml.rels",
                     "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">" +
                     "<Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet\" Target=\"worksheets/sheet1.xml\"/>" +
+                    "<Relationship Id=\"rId2\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/styles\" Target=\"styles.xml\"/>" +
                     "</Relationships>");
                 Add(archive, "xl/worksheets/sheet1.xml",
                     "<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData><row r=\"1\"><c r=\"A1\"><v>1</v></c></row></sheetData></worksheet>");
