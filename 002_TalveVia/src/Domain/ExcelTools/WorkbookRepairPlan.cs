@@ -50,8 +50,15 @@ namespace TalveVia.Domain.ExcelTools
             IEnumerable<string> affectedParts,
             bool isEligible = true,
             bool selectedByDefault = true)
-            : this(code, title, description, riskLevel, affectedParts, isEligible, selectedByDefault, null)
         {
+            Code = code ?? string.Empty;
+            Title = title ?? string.Empty;
+            Description = description ?? string.Empty;
+            RiskLevel = riskLevel;
+            AffectedParts = (affectedParts ?? Enumerable.Empty<string>()).ToList().AsReadOnly();
+            Parameters = new List<string>().AsReadOnly();
+            IsRecommended = isEligible;
+            DefaultSelected = selectedByDefault;
         }
 
         /// <summary>
@@ -67,28 +74,9 @@ namespace TalveVia.Domain.ExcelTools
             List<string> parameters,
             bool changesVisibleContent = false,
             bool changesFormulaResults = false)
-            : this(code, title, description, riskLevel, affectedParts, true, false, parameters)
+            : this(code, title, description, riskLevel, affectedParts, true, false)
         {
-        }
-
-        private WorkbookRepairAction(
-            string code,
-            string title,
-            string description,
-            WorkbookRepairRiskLevel riskLevel,
-            IEnumerable<string> affectedParts,
-            bool isEligible,
-            bool selectedByDefault,
-            IEnumerable<string> parameters)
-        {
-            Code = code ?? string.Empty;
-            Title = title ?? string.Empty;
-            Description = description ?? string.Empty;
-            RiskLevel = riskLevel;
-            AffectedParts = (affectedParts ?? Enumerable.Empty<string>()).ToList().AsReadOnly();
-            Parameters = (parameters ?? Enumerable.Empty<string>()).ToList().AsReadOnly();
-            IsRecommended = isEligible;
-            DefaultSelected = selectedByDefault;
+            Parameters = (parameters ?? new List<string>()).ToList().AsReadOnly();
         }
 
         public string Code { get; }
