@@ -48,12 +48,16 @@ namespace TalveVia.Tests
         }
 
         [Fact]
-        public void DiagnosisOfXlsReportsHiddenSheetAndStringCells()
+        public void DiagnosisOfXlsReportsHiddenSheetHiddenRowAndStringCells()
         {
             var workbook = new HSSFWorkbook();
             var data = workbook.CreateSheet("Data");
             data.CreateRow(0).CreateCell(0).SetCellValue("alpha");
             data.CreateRow(1).CreateCell(0).SetCellValue("beta");
+            var hiddenRow = data.CreateRow(2);
+            hiddenRow.CreateCell(0).SetCellValue(3);
+            hiddenRow.CreateCell(1).SetCellFormula("A3*2");
+            hiddenRow.ZeroHeight = true;
             workbook.CreateSheet("Secret");
             workbook.SetSheetHidden(1, SheetState.Hidden);
             var path = TempFile("hidden.xls");
@@ -62,9 +66,10 @@ namespace TalveVia.Tests
             var report = new WorkbookOfflineDiagnosisRunner().Diagnose(path, null, path, false, null, CancellationToken.None);
 
             Assert.Contains(report.HiddenContent.Issues, issue => issue.Category == "隐藏工作表" && issue.Location == "Secret");
+            Assert.Contains(report.HiddenContent.Issues, issue => issue.Location == "Data" && issue.Detail == "隐藏行 1 个，隐藏列区间 0 个；隐藏行内存储单元格 2 个、公式 1 个。");
             var sheets = report.RepairPlan.SourceSnapshot.Worksheets;
             Assert.Equal(new[] { "Data", "Secret" }, sheets.Select(sheet => sheet.Name));
-            Assert.Equal(2, sheets[0].StoredCellCount);
+            Assert.Equal(4, sheets[0].StoredCellCount);
             // The workbook's own SUPBOOK is no external link.
             Assert.DoesNotContain(report.IntegrityAnalysis.Issues, issue => issue.Code == "EXTERNAL_LINKS");
             Assert.False(report.RepairPlan.CanRepair);

@@ -417,6 +417,7 @@ namespace TalveVia.Application.ExcelTools
             int hiddenCols = 0;
             int hiddenRowCells = 0;
             int hiddenRowFormulas = 0;
+            var hiddenRowIndexes = new HashSet<int>();
             bool formulasParsed = true;
             int firstFailedOpcode = -1;
 
@@ -428,12 +429,16 @@ namespace TalveVia.Application.ExcelTools
                         ParseDimensions(record, model, data);
                         break;
                     case RowId:
-                        // Each ROW record with bit 0 of its 16-bit word at offset 14 set adds one.
-                        // Shorter records are ignored.
-                        if (record.Data.Length >= 18)
+                        // Each ROW record with bit 0x0020 (fDyZero) of its option flags at offset 12
+                        // set adds one. Shorter records are ignored.
+                        if (record.Data.Length >= 16)
                         {
-                            ushort rowFlags = LegacyBiffRecordReader.ReadUInt16(record.Data, 14);
-                            if ((rowFlags & 0x0001) != 0) hiddenRows++;
+                            ushort rowFlags = LegacyBiffRecordReader.ReadUInt16(record.Data, 12);
+                            if ((rowFlags & 0x0020) != 0)
+                            {
+                                hiddenRows++;
+                                hiddenRowIndexes.Add(LegacyBiffRecordReader.ReadUInt16(record.Data, 0));
+                            }
                         }
                         break;
                     case ColInfoId:
@@ -448,7 +453,7 @@ namespace TalveVia.Application.ExcelTools
                         if (cell != null)
                         {
                             cells.Add(cell);
-                            if (IsRowHidden(record) && cell.HasFormula) hiddenRowFormulas++;
+                            if (IsRowHidden(record, hiddenRowIndexes) && cell.HasFormula) hiddenRowFormulas++;
                             // A formula whose cce overran the record arrives with no bytes. It is
                             // stored as a cell but never tokenized, so it cannot mark the sheet as
                             // failed.
@@ -530,6 +535,7 @@ namespace TalveVia.Application.ExcelTools
                 }
             }
 
+            hiddenRowCells = cells.Count(c => hiddenRowIndexes.Contains(c.Row - 1));
             data.Cells = cells.AsReadOnly();
             data.UnknownRecordCount = unknownCount;
             data.HiddenRowCount = hiddenRows;
@@ -707,9 +713,9 @@ namespace TalveVia.Application.ExcelTools
             return true;
         }
 
-        private static bool IsRowHidden(LegacyBiffLogicalRecord record)
+        private static bool IsRowHidden(LegacyBiffLogicalRecord record, HashSet<int> hiddenRowIndexes)
         {
-            return false;
+            return record.Data.Length >= 2 && hiddenRowIndexes.Contains(LegacyBiffRecordReader.ReadUInt16(record.Data, 0));
         }
 
         private static bool IsRefErrorFormula(byte[] formula)
