@@ -15,7 +15,9 @@ namespace ExcelHost
     /// Does what Excel does for a COM add-in, and no more: opens the workbooks, creates the add-in
     /// by its ProgId, connects it, loads its ribbon, clicks the buttons named on the command line
     /// and shuts it down. Then it prints what a user would see in Excel.
-    /// Usage: ExcelHost.exe book.xlsx [more.xlsx ...] [buttonId ...]
+    /// Usage: ExcelHost.exe book.xlsx [more.xlsx ...] [buttonId ...] [seconds]
+    /// A whole number keeps Excel's message loop running that many seconds after the last click,
+    /// so that the add-in's background work (the update check) can report.
     /// </summary>
     internal static class Program
     {
@@ -25,7 +27,9 @@ namespace ExcelHost
         private static int Main(string[] args)
         {
             var files = args.Where(arg => File.Exists(arg)).ToList();
-            var buttons = args.Except(files).ToList();
+            int seconds;
+            var buttons = args.Where(arg => !files.Contains(arg) && !int.TryParse(arg, out seconds)).ToList();
+            int waitSeconds = args.Where(arg => !files.Contains(arg) && int.TryParse(arg, out seconds)).Select(int.Parse).LastOrDefault();
             var excel = new Excel.Application();
             var opened = files.Select(file => excel.Workbooks.Open(Path.GetFullPath(file))).ToList();
             if (opened.Count > 0)
@@ -80,6 +84,11 @@ namespace ExcelHost
                 RunDispatcherQueue();
             }
 
+            if (waitSeconds > 0)
+            {
+                RunDispatcherFor(TimeSpan.FromSeconds(waitSeconds));
+            }
+
             Call(addIn, "OnBeginShutdown", custom);
             Call(addIn, "OnDisconnection", Enum.ToObject(disconnectMode, 0), custom);
             Print(excel);
@@ -101,6 +110,20 @@ namespace ExcelHost
                 frame.Continue = false;
                 return null;
             }), null);
+            Dispatcher.PushFrame(frame);
+        }
+
+        /// <summary>Excel's message loop while the user works: runs the dispatcher for the given time.</summary>
+        private static void RunDispatcherFor(TimeSpan time)
+        {
+            var frame = new DispatcherFrame();
+            var timer = new DispatcherTimer { Interval = time };
+            timer.Tick += (sender, e) =>
+            {
+                timer.Stop();
+                frame.Continue = false;
+            };
+            timer.Start();
             Dispatcher.PushFrame(frame);
         }
 

@@ -204,12 +204,12 @@ namespace Microsoft.Office.Interop.Excel
 
         public Application Application { get; }
 
-        public string Name { get; private set; }
+        public string Name { get; }
 
         /// <summary>
         /// Empty while the workbook is unsaved.
         /// </summary>
-        public string Path { get; private set; }
+        public string Path { get; }
 
         /// <summary>
         /// The bare name while the workbook is unsaved.
@@ -238,26 +238,16 @@ namespace Microsoft.Office.Interop.Excel
             Application.ActiveWorkbook = this;
         }
 
-        public void Close(object SaveChanges = null, object Filename = null, object RouteWorkbook = null)
+        /// <summary>
+        /// Closes without saving; the add-in only closes its own copies with SaveChanges false.
+        /// </summary>
+        public void Close(object SaveChanges = null)
         {
-            if (SaveChanges is bool save && save)
-            {
-                SaveAs(Application.IsMissing(Filename) ? FullName : Filename);
-            }
-
             Application.Workbooks.Items.Remove(this);
             if (Application.ActiveWorkbook == this)
             {
                 Application.ActiveWorkbook = Application.Workbooks.Items.LastOrDefault();
             }
-        }
-
-        public void SaveAs(object Filename)
-        {
-            var fullPath = System.IO.Path.GetFullPath((string)Filename);
-            SaveCopyAs(fullPath);
-            Name = System.IO.Path.GetFileName(fullPath);
-            Path = System.IO.Path.GetDirectoryName(fullPath);
         }
 
         /// <summary>

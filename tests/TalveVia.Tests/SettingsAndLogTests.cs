@@ -77,7 +77,7 @@ namespace TalveVia.Tests
             using (var log = new SerilogLogService(_paths))
             {
                 var settings = new SettingsService(new XmlConfigStore(_paths, log), _paths, log);
-                // Without a desktop opener (xdg-open) the shell open fails after the file exists.
+                // Under Mono the shell open of a document throws Win32Exception (Access denied) after the file exists.
                 try
                 {
                     settings.OpenLogFile();

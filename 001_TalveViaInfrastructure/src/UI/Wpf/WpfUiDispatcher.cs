@@ -20,7 +20,6 @@ namespace TalveVia.Infrastructure.UI.Wpf
         {
             if (action == null) throw new ArgumentNullException(nameof(action));
 
-            // The priority overload is the one Mono's WindowsBase implements as well.
             DispatcherOperation operation = _dispatcher.BeginInvoke(DispatcherPriority.Normal, action);
             // A dispatcher that has shut down drops the action without throwing. Callers clean up
             // only when BeginInvoke throws, so an undelivered action is reported that way.

@@ -636,9 +636,8 @@ namespace TalveVia.Application.ExcelTools
         }
 
         /// <summary>
-        /// 收集选区内的公式与数值快照。Each area is first narrowed to the used range, and the
-        /// cells scanned across all areas may not exceed FormulaWrapperScanCellLimit. Null means
-        /// there is nothing to wrap, after the user was told so.
+        /// 收集选区内的公式与数值快照：每个区域先收窄到 UsedRange，所有区域扫描的单元格合计
+        /// 不超过 FormulaWrapperScanCellLimit。返回 null 表示没有可包裹的内容，且已提示用户。
         /// </summary>
         private FormulaWrapperSnapshot CollectFormulaSnapshot()
         {
