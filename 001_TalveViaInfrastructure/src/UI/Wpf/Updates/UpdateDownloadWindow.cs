@@ -22,6 +22,7 @@ public partial class UpdateDownloadWindow : TalveViaWindow
     /// </summary>
     readonly CancellationTokenSource _cts = new CancellationTokenSource();
     readonly UpdateDownloadViewModel _viewModel;
+    bool _closed;
 
     /// <summary>安装包路径（仅在下载成功完成时有效）。</summary>
     public string InstallerPath { get; private set; }
@@ -43,6 +44,7 @@ public partial class UpdateDownloadWindow : TalveViaWindow
 
         // 窗口 Loaded 后才启动异步下载，避免主线程阻塞启动。
         Loaded += OnLoaded;
+        Closed += OnWindowClosed;
     }
 
     void OnLoaded(object sender, RoutedEventArgs e)
@@ -79,6 +81,11 @@ public partial class UpdateDownloadWindow : TalveViaWindow
     /// </summary>
     void Complete(Task<UpdateDownloadOutcome> completed)
     {
+        if (_closed)
+        {
+            return;
+        }
+
         // 下载器抛出意外异常时按失败处理。
         var outcome = completed.IsFaulted
             ? UpdateDownloadOutcome.Failed("下载过程中发生意外错误。")
@@ -116,5 +123,11 @@ public partial class UpdateDownloadWindow : TalveViaWindow
     {
         // Closing after a failure returns false, the same as a cancel.
         DialogResult = false;
+    }
+
+    void OnWindowClosed(object sender, EventArgs e)
+    {
+        _closed = true;
+        _cts.Cancel();
     }
 }
