@@ -261,7 +261,6 @@ namespace TalveVia.Infrastructure.UI.Wpf
                 // completion only.
                 var wasBackgroundRepair = _backgroundRepair;
                 _backgroundRepair = false;
-                var returnToBackground = false;
                 if (task.IsFaulted)
                 {
                     var error = task.Exception?.GetBaseException()
@@ -291,10 +290,9 @@ namespace TalveVia.Infrastructure.UI.Wpf
                 {
                     _currentResult = task.Result;
                     _viewModel.ShowRepairResult(_currentResult);
-                    returnToBackground = true;
                 }
 
-                if (!returnToBackground && wasBackgroundRepair && !_shutdownClosing)
+                if (wasBackgroundRepair && !_shutdownClosing)
                     ShowOrActivate();
             }
             finally
