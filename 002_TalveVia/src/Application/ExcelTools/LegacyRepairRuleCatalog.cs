@@ -191,9 +191,10 @@ namespace TalveVia.Application.ExcelTools
 
                 // When the caller gave no targets, the targets computed from this action's
                 // parameters become the constraint.
+                List<string> actionTargets = expectedTargets;
                 if (expectedTargets.Count == 0)
                 {
-                    expectedTargets.AddRange(computedTargets);
+                    actionTargets = computedTargets;
                 }
 
                 for (int changeIndex = 0; changeIndex < declaration.AllowedChanges.Count; changeIndex++)
@@ -202,10 +203,10 @@ namespace TalveVia.Application.ExcelTools
                     // Only sst.* fields are narrowed. The target becomes the joined list, e.g.
                     // "string#3|string#7". The '|' separator cannot collide with the ';' and '='
                     // used by Serialize.
-                    LegacyAllowedChange effective = expectedTargets.Count == 0 || !change.Field.StartsWith("sst.", StringComparison.Ordinal)
+                    LegacyAllowedChange effective = actionTargets.Count == 0 || !change.Field.StartsWith("sst.", StringComparison.Ordinal)
                         ? change
                         : new LegacyAllowedChange(change.Kind, change.RecordId, change.Field, change.MaxCount,
-                            string.Join("|", expectedTargets), change.Justification);
+                            string.Join("|", actionTargets), change.Justification);
                     frozenEntries.Add(new KeyValuePair<string, string>(
                         "legacy-change:" + declaration.Code + ":" + changeIndex.ToString(CultureInfo.InvariantCulture),
                         Serialize(effective)));
