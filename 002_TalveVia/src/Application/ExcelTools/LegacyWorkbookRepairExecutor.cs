@@ -389,7 +389,8 @@ namespace TalveVia.Application.ExcelTools
                 {
                     // Structure normalization drops every record 430 and 23 in substream 0,
                     // whatever the prune plan says. One generated pair is written back in their
-                    // place before the first defined-name record.
+                    // place before the first defined-name record, or before the EOF of substream 0
+                    // when there is none.
                     if (record.SubstreamIndex == 0 && (record.Id == 430 || record.Id == 23))
                     {
                         droppedRecords.Add(recordIndex);
@@ -399,14 +400,14 @@ namespace TalveVia.Application.ExcelTools
                 if (plan.RequiresLegacyStructureNormalization)
                 {
                     // A record 519 or 255 is kept only when the record before it is a FORMULA
-                    // whose cached-result byte at offset 6 is 1 or 2. This pairs with the cache
-                    // reset in MutatePayload, which clears that byte when no such record follows.
+                    // whose cached-result byte at offset 6 is 0, 1 or 2. Kinds 1 and 2 pair with the
+                    // cache reset in MutatePayload, which clears that byte when no such record follows.
                     if (record.Id == 519 || record.Id == 255)
                     {
                         if (recordIndex > 0)
                         {
                             LegacyBiffLogicalRecord prev = records[recordIndex - 1];
-                            if (prev.Id != 6 || prev.Data.Length < 14 || (prev.Data[6] != 1 && prev.Data[6] != 2))
+                            if (prev.Id != 6 || prev.Data.Length < 14 || (prev.Data[6] != 0 && prev.Data[6] != 1 && prev.Data[6] != 2))
                             {
                                 droppedRecords.Add(recordIndex);
                             }
@@ -447,7 +448,7 @@ namespace TalveVia.Application.ExcelTools
                     continue;
                 }
 
-                if (plan.RequiresLegacyStructureNormalization && !internalSupbookWritten && record.SubstreamIndex == 0 && record.Id == 24)
+                if (plan.RequiresLegacyStructureNormalization && !internalSupbookWritten && record.SubstreamIndex == 0 && (record.Id == 24 || record.IsEof))
                 {
                     // This is the size of the generated pair: the record 430 is a 4-byte header
                     // plus 4 bytes, and the record 23 is a 4-byte header, a 2-byte count and 6
@@ -491,8 +492,8 @@ namespace TalveVia.Application.ExcelTools
                 }
 
                 // Same condition as in the measuring pass. If substream 0 has no record 24,
-                // nothing is inserted in either pass.
-                if (plan.RequiresLegacyStructureNormalization && !internalSupbookDone && record.SubstreamIndex == 0 && record.Id == 24)
+                // the pair is inserted before its EOF in both passes.
+                if (plan.RequiresLegacyStructureNormalization && !internalSupbookDone && record.SubstreamIndex == 0 && (record.Id == 24 || record.IsEof))
                 {
                     AppendInternalSupbook(builder, model);
                     internalSupbookDone = true;
@@ -792,7 +793,9 @@ namespace TalveVia.Application.ExcelTools
                     }
                 }
 
-                if (token.IsExternalReference && token.ExternalIndex >= 0)
+                // Structure normalization writes every extern-sheet entry back in original order,
+                // so extern indexes are left as they are then.
+                if (token.IsExternalReference && token.ExternalIndex >= 0 && !plan.RequiresLegacyStructureNormalization)
                 {
                     int mapped;
                     if (plan.IxtiRemap.TryGetValue(token.ExternalIndex, out mapped))
@@ -847,7 +850,19 @@ namespace TalveVia.Application.ExcelTools
                 return null;
             }
 
-            return PatchFormulaReferences(payload, formulaOffset, plan);
+            // The formula length is held at byte 4, so the tokens are patched in a copy that
+            // carries that length just before them.
+            byte[] buffer = new byte[2 + formulaLength];
+            WriteUInt16(buffer, 0, formulaLength);
+            Array.Copy(payload, formulaOffset, buffer, 2, formulaLength);
+            byte[] patched = PatchFormulaReferences(buffer, 2, plan);
+            if (patched == null)
+            {
+                return null;
+            }
+            byte[] result = (byte[])payload.Clone();
+            Array.Copy(patched, 2, result, formulaOffset, formulaLength);
+            return result;
         }
 
         /// <summary>
@@ -1022,7 +1037,7 @@ namespace TalveVia.Application.ExcelTools
                 {
                     break;
                 }
-                AppendUInt16(survivors, unchecked((ushort)entry.SupbookIndex));
+                AppendUInt16(survivors, unchecked((ushort)(entry.SupbookIndex - plan.SupbookDropIndexes.Count(index => index < entry.SupbookIndex))));
                 AppendUInt16(survivors, unchecked((ushort)entry.FirstSheetIndex));
                 AppendUInt16(survivors, unchecked((ushort)entry.LastSheetIndex));
                 kept++;
@@ -1047,15 +1062,15 @@ namespace TalveVia.Application.ExcelTools
                 byte[] replacement = new byte[14];
                 WriteUInt32(replacement, 0, 0);
                 WriteUInt32(replacement, 4, unchecked((uint)observedRows));
-                WriteUInt16(replacement, 8, unchecked((ushort)observedColumns));
-                WriteUInt16(replacement, 10, 0);
+                WriteUInt16(replacement, 8, 0);
+                WriteUInt16(replacement, 10, unchecked((ushort)observedColumns));
                 return replacement;
             }
             byte[] replacement2 = new byte[10];
             WriteUInt16(replacement2, 0, 0);
             WriteUInt16(replacement2, 2, unchecked((ushort)observedRows));
-            WriteUInt16(replacement2, 4, unchecked((ushort)observedColumns));
-            WriteUInt16(replacement2, 6, 0);
+            WriteUInt16(replacement2, 4, 0);
+            WriteUInt16(replacement2, 6, unchecked((ushort)observedColumns));
             return replacement2;
         }
 
