@@ -70,6 +70,10 @@ namespace TalveVia.Tests
             var sheets = report.RepairPlan.SourceSnapshot.Worksheets;
             Assert.Equal(new[] { "Data", "Secret" }, sheets.Select(sheet => sheet.Name));
             Assert.Equal(4, sheets[0].StoredCellCount);
+            // Every byte of the Workbook stream, the shared strings in the globals included, is counted.
+            long streamBytes;
+            using (var stream = File.OpenRead(path)) streamBytes = ((DocumentEntry)new POIFSFileSystem(stream).Root.GetEntry("Workbook")).Size;
+            Assert.Equal(streamBytes, report.SizeAnalysis.Categories.SelectMany(category => category.Parts).Where(part => part.PartName.StartsWith("Workbook")).Sum(part => part.CompressedBytes));
             // The workbook's own SUPBOOK is no external link.
             Assert.DoesNotContain(report.IntegrityAnalysis.Issues, issue => issue.Code == "EXTERNAL_LINKS");
             Assert.False(report.RepairPlan.CanRepair);

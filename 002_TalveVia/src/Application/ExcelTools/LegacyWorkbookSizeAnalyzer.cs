@@ -149,10 +149,21 @@ namespace TalveVia.Application.ExcelTools
 
             foreach (KeyValuePair<string, long> category in categoryBytes.OrderByDescending(pair => pair.Value))
             {
-                // The aggregate sheet-data total is not added, so sheet data is listed only
-                // through the per-sheet parts above.
+                // Only sheet-data bytes not assigned to a sheet above are added here, so no
+                // sheet data is counted twice.
                 if (category.Key == "工作表数据")
                 {
+                    long unassignedSheetBytes = category.Value - sheetBytes.Values.Sum();
+                    if (unassignedSheetBytes > 0)
+                    {
+                        parts.Add(new WorkbookPackagePart(
+                            "Workbook#" + category.Key,
+                            category.Key,
+                            string.Empty,
+                            unassignedSheetBytes,
+                            unassignedSheetBytes));
+                    }
+
                     continue;
                 }
 
