@@ -451,7 +451,7 @@ namespace TalveVia.Application.ExcelTools
 
                 var changed = false;
                 foreach (var formulaElement in document.Descendants()
-                             .Where(item => formulaElements.Contains(item.Name.LocalName)))
+                             .Where(item => formulaElements.Contains(item.Name.LocalName) && !item.HasElements))
                 {
                     var original = formulaElement.Value;
                     var replacement = original;
@@ -750,13 +750,17 @@ namespace TalveVia.Application.ExcelTools
                     if (reader.NodeType == XmlNodeType.Element &&
                         StreamingFormulaElements.Contains(reader.LocalName))
                     {
-                        // ReadElementContentAsString leaves the reader on the node after the end
+                        // XNode.ReadFrom leaves the reader on the node after the end
                         // tag. Clearing advanced makes the loop condition skip its Read; an extra
                         // Read would step over a sibling, such as the next formula element.
-                        var original = reader.ReadElementContentAsString();
-                        if (!string.Equals(mutate(original), original, StringComparison.Ordinal))
+                        var element = (XElement)XNode.ReadFrom(reader);
+                        foreach (var leaf in element.DescendantsAndSelf()
+                                     .Where(item => StreamingFormulaElements.Contains(item.Name.LocalName) && !item.HasElements))
                         {
-                            changed++;
+                            if (!string.Equals(mutate(leaf.Value), leaf.Value, StringComparison.Ordinal))
+                            {
+                                changed++;
+                            }
                         }
 
                         advanced = false;
@@ -798,7 +802,7 @@ namespace TalveVia.Application.ExcelTools
                     bool advanced;
                     do
                     {
-                        // ReadElementContentAsString 已把读取器移到下一节点时不再调用 Read。
+                        // XNode.ReadFrom 已把读取器移到下一节点时不再调用 Read。
                         advanced = true;
                         // Node types not listed here, such as the XML declaration and processing
                         // instructions, are not copied.
@@ -818,9 +822,26 @@ namespace TalveVia.Application.ExcelTools
                                 }
                                 else if (formula)
                                 {
-                                    var original = reader.ReadElementContentAsString();
-                                    var replacement = mutate(original);
-                                    writer.WriteString(replacement);
+                                    var element = (XElement)XNode.ReadFrom(reader);
+                                    if (!element.HasElements)
+                                    {
+                                        writer.WriteString(mutate(element.Value));
+                                    }
+                                    else
+                                    {
+                                        foreach (var leaf in element.Descendants()
+                                                     .Where(item => StreamingFormulaElements.Contains(item.Name.LocalName) && !item.HasElements)
+                                                     .ToList())
+                                        {
+                                            leaf.Value = mutate(leaf.Value);
+                                        }
+
+                                        foreach (var node in element.Nodes())
+                                        {
+                                            node.WriteTo(writer);
+                                        }
+                                    }
+
                                     writer.WriteEndElement();
                                     advanced = false;
                                 }
@@ -1299,7 +1320,8 @@ namespace TalveVia.Application.ExcelTools
                                         item.Name.LocalName == "formula2" ||
                                         item.Name.LocalName == "calculatedColumnFormula" ||
                                         item.Name.LocalName == "totalsRowFormula" ||
-                                        item.Name.LocalName == "definedName"))
+                                        item.Name.LocalName == "definedName")
+                         .Where(item => !item.HasElements))
             {
                 // Regex.Replace evaluates every match against the input text in a single pass, so
                 // a chain such as [3]→[2] and [2]→[1] is never applied twice to one token. Indexes
@@ -1560,7 +1582,7 @@ namespace TalveVia.Application.ExcelTools
                             advanced = true;
                             if (reader.NodeType == XmlNodeType.Element && StreamingFormulaElements.Contains(reader.LocalName))
                             {
-                                AddExternalReferenceIndexes(reader.ReadElementContentAsString(), result);
+                                AddExternalReferenceIndexes(((XElement)XNode.ReadFrom(reader)).Value, result);
                                 advanced = false;
                             }
                         }
