@@ -413,9 +413,17 @@ namespace TalveVia.Application.ExcelTools
                     {
                         if (reader.LocalName == "c")
                         {
-                            // Skip moves past the whole cell subtree, matching the in-memory
-                            // layout that ignores <c> elements.
-                            reader.Skip();
+                            // Reading to the cell's end tag moves past the whole cell subtree,
+                            // matching the in-memory layout that ignores <c> elements.
+                            if (!reader.IsEmptyElement)
+                            {
+                                int cellDepth = reader.Depth;
+                                while (reader.Read() &&
+                                       !(reader.NodeType == XmlNodeType.EndElement &&
+                                         reader.Depth == cellDepth))
+                                {
+                                }
+                            }
                             continue;
                         }
 
@@ -427,8 +435,11 @@ namespace TalveVia.Application.ExcelTools
                             for (int index = 0; index < reader.AttributeCount; index++)
                             {
                                 reader.MoveToAttribute(index);
+                                // LINQ to XML names the default namespace declaration "xmlns"
+                                // with no namespace, so it is named the same way here.
                                 attributes.Add(Tuple.Create(
-                                    reader.NamespaceURI, reader.LocalName, reader.Value));
+                                    reader.Prefix.Length == 0 && reader.LocalName == "xmlns" ? string.Empty : reader.NamespaceURI,
+                                    reader.LocalName, reader.Value));
                             }
                             // This returns to the element node so that IsEmptyElement, and the
                             // LocalName read by the lazy filter below, refer to the element and
