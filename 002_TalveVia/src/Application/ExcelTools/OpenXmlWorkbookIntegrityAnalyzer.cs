@@ -413,9 +413,8 @@ namespace TalveVia.Application.ExcelTools
         {
             var entry = Find(archive, "xl/workbook.xml");
             if (entry == null) return;
-            // Only XmlException is caught here, because a malformed workbook.xml was already
-            // reported as MALFORMED_XML. IOException and InvalidDataException propagate out of
-            // AnalyzePackage.
+            // Parse and read failures are swallowed here, because a malformed workbook.xml was
+            // already reported as MALFORMED_XML.
             try
             {
                 var workbook = LoadXml(entry);
@@ -438,7 +437,7 @@ namespace TalveVia.Application.ExcelTools
                 // Defined names are still checked when no sheet records exist.
                 AnalyzeDefinedNames(workbook, issues);
             }
-            catch (XmlException) { }
+            catch (Exception ex) when (ex is XmlException || ex is InvalidDataException || ex is IOException) { }
         }
 
         private static void AnalyzeDefinedNames(XDocument workbook, IList<WorkbookIntegrityIssue> issues)
