@@ -520,12 +520,12 @@ namespace TalveVia.Application.ExcelTools
                             bool formulaDataValidation = !formulaInCell && dataValidationDepth > 0;
                             bool isSharedFollower = string.Equals(reader.GetAttribute("t"), "shared", StringComparison.OrdinalIgnoreCase);
                             string sharedId = reader.GetAttribute("si") ?? string.Empty;
-                            // ReadElementContentAsString leaves the reader on the node after the
+                            // ReadElementText leaves the reader on the node after the
                             // end tag, so advance is cleared to keep the loop from calling Read
                             // and skipping that node. The formula's own end tag is consumed here,
                             // which keeps cellDepth balanced because its start tag never
                             // incremented it.
-                            string formulaText = reader.ReadElementContentAsString();
+                            string formulaText = ReadElementText(reader);
                             advance = false;
                             if (formulaText.Length > 0)
                             {
@@ -998,7 +998,7 @@ namespace TalveVia.Application.ExcelTools
                         }
                         else if (FormulaElements.Contains(local))
                         {
-                            string text = reader.ReadElementContentAsString();
+                            string text = ReadElementText(reader);
                             advance = false;
                             if (text.Length > 0)
                             {
