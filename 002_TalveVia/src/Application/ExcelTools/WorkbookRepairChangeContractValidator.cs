@@ -1191,7 +1191,7 @@ namespace TalveVia.Application.ExcelTools
                 var survivingRelationshipIds = ReadSurvivingRelationshipIds(afterArchive, partName);
                 approved.Add(change => IsOrphanedControlRemoval(change, beforeDoc, survivingRelationshipIds));
                 approved.Add(change => IsEmptyContainerRemoval(change, "controls"));
-                approved.Add(change => IsAlternateContentPlumbingRemoval(change));
+                approved.Add(change => IsOrphanedAlternateContentRemoval(change, beforeDoc, survivingRelationshipIds));
             }
         }
 
@@ -1236,18 +1236,6 @@ namespace TalveVia.Application.ExcelTools
             }
 
             return result;
-        }
-
-        private static bool IsAlternateContentPlumbingRemoval(XmlChange change)
-        {
-            if (change.Kind != XmlChangeKind.ElementRemoved)
-            {
-                return false;
-            }
-
-            var slash = change.Path.LastIndexOf('/');
-            var element = slash < 0 ? change.Path : change.Path.Substring(slash + 1);
-            return string.Equals(element, "AlternateContent", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -1721,43 +1709,24 @@ namespace TalveVia.Application.ExcelTools
             return !survivingRelationshipIds.Contains(idValue);
         }
 
-        private static bool IsEmptyAlternateContentRemoval(XmlChange change, XDocument beforeDoc)
+        /// <summary>
+        /// A wrapper directly inside controls may go only when every control it wraps lost its
+        /// relationship, as the repair removes it; a wrapper with no control qualifies too.
+        /// </summary>
+        private static bool IsOrphanedAlternateContentRemoval(XmlChange change, XDocument beforeDoc, ISet<string> survivingRelationshipIds)
         {
-            if (change.Kind != XmlChangeKind.ElementRemoved)
+            if (change.Kind != XmlChangeKind.ElementRemoved
+                || !change.Path.EndsWith("/controls/AlternateContent", StringComparison.Ordinal)
+                || beforeDoc == null || beforeDoc.Root == null)
             {
                 return false;
             }
 
-            var slash = change.Path.LastIndexOf('/');
-            var element = slash < 0 ? change.Path : change.Path.Substring(slash + 1);
-            if (!string.Equals(element, "AlternateContent", StringComparison.OrdinalIgnoreCase))
-            {
-                return false;
-            }
-
-            if (!string.IsNullOrEmpty(change.Key))
-            {
-                var before = beforeDoc.Descendants().FirstOrDefault(item =>
-                    string.Equals(item.Name.LocalName, "AlternateContent", StringComparison.OrdinalIgnoreCase)
-                    && string.Equals((string)item.Attribute("Requires"), change.Key, StringComparison.Ordinal));
-                if (before != null)
-                {
-                    return before.Descendants().All(item => item.Name.LocalName != "control");
-                }
-            }
-
-            if (change.Ordinal >= 0)
-            {
-                var siblingMatch = FindSiblingByOrdinal(beforeDoc, "AlternateContent", change.Ordinal);
-                if (siblingMatch == null)
-                {
-                    return false;
-                }
-
-                return siblingMatch.Descendants().All(item => item.Name.LocalName != "control");
-            }
-
-            return false;
+            var block = beforeDoc.Descendants().Where(item => item.Name.LocalName == "controls")
+                .Select(controls => controls.Elements().Where(item => item.Name.LocalName == "AlternateContent").ElementAtOrDefault(change.Ordinal))
+                .FirstOrDefault(item => item != null);
+            return block != null && block.Descendants().Where(item => item.Name.LocalName == "control")
+                .All(control => !survivingRelationshipIds.Contains((string)control.Attributes().FirstOrDefault(attribute => attribute.Name.LocalName == "id") ?? string.Empty));
         }
 
         /// <summary>
@@ -2470,6 +2439,22 @@ namespace TalveVia.Application.ExcelTools
                     result[index] = next;
                     next++;
                 }
+            }
+
+            if (previousMap.Count > 0)
+            {
+                // Keys the result by original indexes by passing them through the dedup map first.
+                var composed = new Dictionary<int, int>();
+                foreach (var pair in previousMap)
+                {
+                    int mapped;
+                    if (result.TryGetValue(pair.Value, out mapped))
+                    {
+                        composed[pair.Key] = mapped;
+                    }
+                }
+
+                return composed;
             }
 
             return result;
