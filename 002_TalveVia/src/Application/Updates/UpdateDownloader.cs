@@ -111,12 +111,14 @@ namespace TalveVia.Application.Updates
                         }
                         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
                         {
+                            CancelDownload(client, task);
                             TryDelete(targetPath);
                             _logService.Info("更新安装包下载已取消");
                             return UpdateDownloadOutcome.Cancelled("下载已取消。");
                         }
                         catch (OperationCanceledException)
                         {
+                            CancelDownload(client, task);
                             TryDelete(targetPath);
                             _logService.Warn("更新安装包下载超时");
                             return UpdateDownloadOutcome.Failed("下载超时，请检查网络后重试。");
@@ -179,6 +181,21 @@ namespace TalveVia.Application.Updates
             }
 
             return fileName;
+        }
+
+        /// <summary>
+        /// Stops a running download and waits until it has finished, so the file is released.
+        /// </summary>
+        private static void CancelDownload(WebClient client, Task task)
+        {
+            client.CancelAsync();
+            try
+            {
+                task.Wait();
+            }
+            catch (Exception)
+            {
+            }
         }
 
         /// <summary>
