@@ -116,6 +116,10 @@ namespace TalveVia.Tests
             Assert.Equal(new[] { "Warn:更新清单无效。" }, run.Notifier.Messages);
             Assert.Null(run.Dialog.OfferedVersion);
             Assert.True(NewUpdateService().ShouldAutoCheck(TimeSpan.FromHours(24)));
+
+            // The installer must come over http(s), not from a file path.
+            _files["latest.json"] = Encoding.UTF8.GetBytes("{\"version\":\"1.2.0.0\",\"url\":\"file:///tmp/setup.exe\",\"sha256\":\"" + new string('0', 64) + "\"}");
+            Assert.Equal(new[] { "Warn:更新清单无效。" }, Run(UpdateUserChoice.Update).Notifier.Messages);
         }
 
         private byte[] Manifest(string version, byte[] installer)

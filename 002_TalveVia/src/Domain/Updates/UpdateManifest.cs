@@ -105,11 +105,7 @@ namespace TalveVia.Domain.Updates
 
         private static bool IsAllowedScheme(Uri uri)
         {
-            if (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
-            {
-                return true;
-            }
-            return uri.Scheme == Uri.UriSchemeFile;
+            return uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps;
         }
 
         private static bool TryReadString(Dictionary<string, object> fields, string name, out string value)
