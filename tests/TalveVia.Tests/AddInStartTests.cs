@@ -81,6 +81,16 @@ namespace TalveVia.Tests
             lifecycle.ExecuteSafe("btnListWorksheetNames", r => r.ExecuteExcelTool("btnListWorksheetNames"));
             Assert.Equal(2, refusals.Count);
             Assert.Empty(runtime.Executed);
+
+            // A failing end-of-command log write still reopens the gate for the next command.
+            var failingLog = new FakeRuntime { FailingLogEntry = "Ribbon 命令结束" };
+            var bootstrap = new FakeBootstrapLogger();
+            var second = new AddInLifecycle((app, dispatcher) => failingLog, () => null, bootstrap, refusals.Add);
+            second.Connect(new object(), true);
+            second.ExecuteSafe("btnListWorksheetNames", r => r.ExecuteExcelTool("btnListWorksheetNames"));
+            second.ExecuteSafe("btnListWorksheetNames", r => r.ExecuteExcelTool("btnListWorksheetNames"));
+            Assert.Equal(2, failingLog.Executed.Count);
+            Assert.Equal(2, bootstrap.Entries.Count);
         }
 
         [Fact]
@@ -161,7 +171,14 @@ namespace TalveVia.Tests
             public void Info(string message, string title = "提示") => Messages.Add("Info:" + message);
             public void Warn(string message, string title = "警告") => Messages.Add("Warn:" + message);
             public void Error(string message, string title = "错误") => Messages.Add("Error:" + message);
-            public void Info(string message, IDictionary<string, object> context = null) { }
+            public string FailingLogEntry { get; set; }
+            public void Info(string message, IDictionary<string, object> context = null)
+            {
+                if (message == FailingLogEntry)
+                {
+                    throw new IOException("磁盘已满");
+                }
+            }
             public void Warn(string message, IDictionary<string, object> context = null) { }
             public void Error(string message, Exception exception = null, IDictionary<string, object> context = null) { }
         }

@@ -286,9 +286,19 @@ namespace TalveVia.ComAddIn
             finally
             {
                 stopwatch.Stop();
-                runtime.LogService.Info("Ribbon 命令结束", CommandContext(commandId, correlationId, outcome, stopwatch, runtime.ExcelVersion));
-                // Released in finally so a throwing command never leaves the gate closed.
-                Volatile.Write(ref _commandGate, 0);
+                try
+                {
+                    runtime.LogService.Info("Ribbon 命令结束", CommandContext(commandId, correlationId, outcome, stopwatch, runtime.ExcelVersion));
+                }
+                catch (Exception exception)
+                {
+                    _bootstrapLogger.Error("Ribbon 命令结束日志写入失败", exception);
+                }
+                finally
+                {
+                    // Released in finally so a throwing command never leaves the gate closed.
+                    Volatile.Write(ref _commandGate, 0);
+                }
             }
         }
 
