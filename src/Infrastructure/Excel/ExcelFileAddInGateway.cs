@@ -114,7 +114,7 @@ public sealed class ExcelFileAddInGateway : IExcelFileAddInGateway
                          architecture == ExcelFileAddInArchitecture.X86 && !Environment.Is64BitProcess;
         // Read error, missing file, bitness mismatch, network location and file present are
         // checked in that order, and the first that applies sets the message.
-        var state = !string.IsNullOrEmpty(accessError)
+        var diagnostic = !string.IsNullOrEmpty(accessError)
             ? "读取 Excel 文件加载项状态失败：" + accessError
             : exists == false
                 ? "本地加载项文件不存在。"
@@ -134,7 +134,7 @@ public sealed class ExcelFileAddInGateway : IExcelFileAddInGateway
             architecture,
             compatible,
             false,
-            state,
+            diagnostic,
             accessError);
     }
 

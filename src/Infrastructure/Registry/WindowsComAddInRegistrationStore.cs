@@ -244,8 +244,8 @@ namespace TalveVia.Infrastructure.Registry
 
         private void AddProgIds(RegistryHive hive, ISet<string> target)
         {
-            using (var hive64 = RegistryKey.OpenBaseKey(hive, _view))
-            using (var addins = hive64.OpenSubKey(AddInsPath, false))
+            using (var baseKey = RegistryKey.OpenBaseKey(hive, _view))
+            using (var addins = baseKey.OpenSubKey(AddInsPath, false))
             {
                 if (addins == null)
                 {
@@ -264,8 +264,8 @@ namespace TalveVia.Infrastructure.Registry
 
         private IDictionary<string, object> ReadAddInValues(RegistryHive hive, string progId)
         {
-            using (var hive64 = RegistryKey.OpenBaseKey(hive, _view))
-            using (var key = hive64.OpenSubKey(AddInsPath + "\\" + progId, false))
+            using (var baseKey = RegistryKey.OpenBaseKey(hive, _view))
+            using (var key = baseKey.OpenSubKey(AddInsPath + "\\" + progId, false))
             {
                 return key == null
                     ? null
@@ -306,8 +306,8 @@ namespace TalveVia.Infrastructure.Registry
         {
             foreach (var hive in new[] { RegistryHive.CurrentUser, RegistryHive.LocalMachine })
             {
-                using (var base64 = RegistryKey.OpenBaseKey(hive, _view))
-                using (var key = base64.OpenSubKey(path, false))
+                using (var baseKey = RegistryKey.OpenBaseKey(hive, _view))
+                using (var key = baseKey.OpenSubKey(path, false))
                 {
                     var value = key == null ? null : Convert.ToString(key.GetValue(null), CultureInfo.InvariantCulture);
                     if (!string.IsNullOrWhiteSpace(value))
