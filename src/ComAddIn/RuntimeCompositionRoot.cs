@@ -118,7 +118,7 @@ namespace TalveVia.ComAddIn
                 }
                 if (logService != null)
                 {
-                    ((IDisposable)logService).Dispose();
+                    logService.Dispose();
                 }
                 // A bare throw keeps the original stack trace.
                 throw;
@@ -294,7 +294,7 @@ namespace TalveVia.ComAddIn
             {
                 LogService.Error("释放 Excel 上下文失败", exception);
             }
-            ((IDisposable)LogService).Dispose();
+            LogService.Dispose();
         }
 
         /// <summary>
