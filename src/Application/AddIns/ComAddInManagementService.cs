@@ -18,9 +18,9 @@ public sealed class ComAddInManagementService : IComAddInManagementService
     /// </summary>
     private static readonly int[] EditableLoadBehaviors =
     {
-        0,
-        3,
-        8
+        (int)ComAddInLoadMode.Disabled,
+        (int)ComAddInLoadMode.LoadAtStartup,
+        (int)ComAddInLoadMode.LoadOnDemand
     };
 
     private readonly IComAddInRegistrationStore _registrationStore;

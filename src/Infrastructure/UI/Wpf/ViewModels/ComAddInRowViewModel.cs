@@ -324,14 +324,14 @@ namespace TalveVia.Infrastructure.UI.Wpf.ViewModels
             var choices = new List<LoadBehaviorChoice>
             {
                 new LoadBehaviorChoice(null, "使用安装默认（" + FormatLoadBehavior(installed) + "）"),
-                new LoadBehaviorChoice(0, "不自动加载（0）"),
-                new LoadBehaviorChoice(3, "Excel 启动时加载（3）"),
-                new LoadBehaviorChoice(8, "按需加载（8）")
+                new LoadBehaviorChoice((int)ComAddInLoadMode.Disabled, "不自动加载（0）"),
+                new LoadBehaviorChoice((int)ComAddInLoadMode.LoadAtStartup, "Excel 启动时加载（3）"),
+                new LoadBehaviorChoice((int)ComAddInLoadMode.LoadOnDemand, "按需加载（8）")
             };
 
             // A stored user value outside 0, 3 and 8 (e.g. 16) gets its own entry. Without it the
             // selection would match no item in the list.
-            if (currentUserBehavior.HasValue && !new[] { 0, 3, 8 }.Contains(currentUserBehavior.Value))
+            if (currentUserBehavior.HasValue && !Enum.IsDefined(typeof(ComAddInLoadMode), currentUserBehavior.Value))
             {
                 choices.Add(new LoadBehaviorChoice(currentUserBehavior, "保持现有自定义值（" +
                     currentUserBehavior.Value.ToString(CultureInfo.InvariantCulture) + "）"));
