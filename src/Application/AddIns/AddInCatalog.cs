@@ -19,7 +19,7 @@ namespace TalveVia.Application.AddIns
         }
 
         /// <summary>
-        /// The shown code sets these only in the constructor.
+        /// Set only by the constructor.
         /// </summary>
         public IReadOnlyList<ComAddInInfo> ComAddIns { get; private set; }
         public IReadOnlyList<ExcelFileAddInInfo> FileAddIns { get; private set; }

@@ -13,10 +13,10 @@ public enum ExcelFileAddInKind
 /// </summary>
 public enum ExcelFileAddInArchitecture
 {
+    NotApplicable,
     /// <summary>
     /// Unknown applies to an XLL whose bitness could not be read.
     /// </summary>
-    NotApplicable,
     Unknown,
     X86,
     X64
