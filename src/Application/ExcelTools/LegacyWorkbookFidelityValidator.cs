@@ -382,10 +382,10 @@ namespace TalveVia.Application.ExcelTools
                 // against its frozen value.
                 if (!string.Equals(left.Runs, right.Runs, StringComparison.Ordinal) && !string.IsNullOrEmpty(frozen.Value))
                 {
-                    int referenceIndex;
-                    int referenceCursor;
+                    int targetIndex;
+                    int siblingIndex;
                     List<KeyValuePair<int, int>> frozenRuns;
-                    if (!LegacyRepairRuleCatalog.TryParseFrozenValues(frozen.Value, out referenceIndex, out referenceCursor, out frozenRuns)) { violations.Add("LEGACY/契约: 冻结值无法解析：" + frozen.Value); continue; }
+                    if (!LegacyRepairRuleCatalog.TryParseFrozenValues(frozen.Value, out targetIndex, out siblingIndex, out frozenRuns)) { violations.Add("LEGACY/契约: 冻结值无法解析：" + frozen.Value); continue; }
                     // Runs are "charIndex:fontIndex" pairs separated by commas, for example
                     // "0:5,3:6".
                     var written = right.Runs.Split(',').Select(item => item.Split(':')).ToList();
@@ -404,12 +404,12 @@ namespace TalveVia.Application.ExcelTools
                     // The reference string is taken from the original file. It must have rich
                     // text, the same character count as the repaired string, the same run count as
                     // the frozen runs, and non-decreasing character indexes.
-                    if (referenceCursor >= 0 && referenceCursor < before.Strings.Count)
+                    if (siblingIndex >= 0 && siblingIndex < before.Strings.Count)
                     {
-                        var reference = before.Strings[referenceCursor];
-                        if (!(reference.HasRichText && reference.CharCount == right.CharCount && reference.RunCount == frozenRuns.Count && IsNonDecreasing(reference.Runs))) violations.Add("LEGACY/共享字符串: 冻结值声明的参考串 #" + referenceCursor.ToString(CultureInfo.InvariantCulture) + " 在修复前不满足同型完好条件。");
+                        var reference = before.Strings[siblingIndex];
+                        if (!(reference.HasRichText && reference.CharCount == right.CharCount && reference.RunCount == frozenRuns.Count && IsNonDecreasing(reference.Runs))) violations.Add("LEGACY/共享字符串: 冻结值声明的参考串 #" + siblingIndex.ToString(CultureInfo.InvariantCulture) + " 在修复前不满足同型完好条件。");
                     }
-                    else violations.Add("LEGACY/共享字符串: 冻结值声明的参考串索引无效（" + referenceCursor.ToString(CultureInfo.InvariantCulture) + "）。");
+                    else violations.Add("LEGACY/共享字符串: 冻结值声明的参考串索引无效（" + siblingIndex.ToString(CultureInfo.InvariantCulture) + "）。");
                 }
                 // Independently of any frozen match, a run change still needs a 0x00FC declaration
                 // for "string#i". Either the charIndex field or the fontIndex field is enough.
@@ -450,19 +450,19 @@ namespace TalveVia.Application.ExcelTools
             }
             foreach (var pair in frozenValues)
             {
-                int referenceIndex;
-                int referenceCursor;
+                int targetIndex;
+                int siblingIndex;
                 List<KeyValuePair<int, int>> frozenRuns;
-                if (!LegacyRepairRuleCatalog.TryParseFrozenValues(pair.Value, out referenceIndex, out referenceCursor, out frozenRuns)) continue;
+                if (!LegacyRepairRuleCatalog.TryParseFrozenValues(pair.Value, out targetIndex, out siblingIndex, out frozenRuns)) continue;
                 foreach (var record in afterRecords)
                 {
                     var strings = LegacySharedStringReader.ReadStrings(record, new List<string>());
-                    // A reference index outside this record's strings, or a run count that differs
+                    // A target index outside this record's strings, or a run count that differs
                     // from the frozen runs, silently contributes no allowed bytes. Any change at
                     // those bytes is then reported as undeclared.
-                    if (referenceIndex < 0 || referenceIndex >= strings.Count) continue;
-                    var reference = strings[referenceIndex];
-                    if (reference.Runs.Count != frozenRuns.Count) continue;
+                    if (targetIndex < 0 || targetIndex >= strings.Count) continue;
+                    var target = strings[targetIndex];
+                    if (target.Runs.Count != frozenRuns.Count) continue;
                     for (int runIndex = 0; runIndex < frozenRuns.Count; runIndex++)
                     {
                         // Frozen values are split into two little-endian bytes. For example,
@@ -470,15 +470,15 @@ namespace TalveVia.Application.ExcelTools
                         // field has coordinates, and never more than two.
                         var characterBytes = new byte[] { (byte)(frozenRuns[runIndex].Key & 0xFF), (byte)((frozenRuns[runIndex].Key >> 8) & 0xFF) };
                         var fontBytes = new byte[] { (byte)(frozenRuns[runIndex].Value & 0xFF), (byte)((frozenRuns[runIndex].Value >> 8) & 0xFF) };
-                        for (int valueIndex = 0; valueIndex < reference.Runs[runIndex].CharIndexCoordinates.Count && valueIndex < characterBytes.Length; valueIndex++)
+                        for (int valueIndex = 0; valueIndex < target.Runs[runIndex].CharIndexCoordinates.Count && valueIndex < characterBytes.Length; valueIndex++)
                         {
-                            string key = Key(record.StreamOffset, reference.Runs[runIndex].CharIndexCoordinates[valueIndex]);
+                            string key = Key(record.StreamOffset, target.Runs[runIndex].CharIndexCoordinates[valueIndex]);
                             allowed.Add(key);
                             expected[key] = characterBytes[valueIndex];
                         }
-                        for (int valueIndex = 0; valueIndex < reference.Runs[runIndex].FontIndexCoordinates.Count && valueIndex < fontBytes.Length; valueIndex++)
+                        for (int valueIndex = 0; valueIndex < target.Runs[runIndex].FontIndexCoordinates.Count && valueIndex < fontBytes.Length; valueIndex++)
                         {
-                            string key = Key(record.StreamOffset, reference.Runs[runIndex].FontIndexCoordinates[valueIndex]);
+                            string key = Key(record.StreamOffset, target.Runs[runIndex].FontIndexCoordinates[valueIndex]);
                             allowed.Add(key);
                             expected[key] = fontBytes[valueIndex];
                         }

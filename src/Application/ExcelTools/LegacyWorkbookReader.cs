@@ -169,16 +169,16 @@ namespace TalveVia.Application.ExcelTools
                 LegacySheetInfo sheetInfo = sheets[i];
                 LegacyBiffLogicalRecord sheetBof = null;
                 IReadOnlyList<LegacyBiffLogicalRecord> sheetRecords = null;
-                foreach (KeyValuePair<LegacyBiffLogicalRecord, IReadOnlyList<LegacyBiffLogicalRecord>> ss in substreams)
+                foreach (KeyValuePair<LegacyBiffLogicalRecord, IReadOnlyList<LegacyBiffLogicalRecord>> substream in substreams)
                 {
                     // A sheet's BOUNDSHEET offset is matched against each substream BOF's stream
                     // position. This keeps the pairing right even when substreams appear in a
                     // different order from the sheet list. The int cast means an offset above
                     // int.MaxValue never matches.
-                    if (ss.Key.BofVersion != 0 && ss.Key.StreamOffset == (int)sheetInfo.StreamOffset)
+                    if (substream.Key.BofVersion != 0 && substream.Key.StreamOffset == (int)sheetInfo.StreamOffset)
                     {
-                        sheetBof = ss.Key;
-                        sheetRecords = ss.Value;
+                        sheetBof = substream.Key;
+                        sheetRecords = substream.Value;
                         break;
                     }
                 }
@@ -281,33 +281,33 @@ namespace TalveVia.Application.ExcelTools
             byte lch = data[3];
             ushort cce = LegacyBiffRecordReader.ReadUInt16(data, 4);
             string name;
-            int nameEnd;
+            int nameStart;
             int nameBytes;
             if (model.BiffVersion >= 8 && data.Length >= 15)
             {
                 // In BIFF8 the option byte is at 14 and the name starts at 15. Older records put
                 // the name straight after the 6th byte, with no option byte.
-                nameEnd = 15;
+                nameStart = 15;
                 byte unicodeFlag = data[14];
                 nameBytes = (unicodeFlag & 0x01) != 0 ? lch * 2 : lch;
                 // A name that doesn't fit in the record drops the whole NAME entry.
-                if (nameEnd + nameBytes > data.Length) return;
+                if (nameStart + nameBytes > data.Length) return;
                 name = (unicodeFlag & 0x01) != 0
-                    ? Encoding.Unicode.GetString(data, nameEnd, nameBytes)
-                    : ResolveCompressedEncoding(model.StringEncoding).GetString(data, nameEnd, nameBytes);
+                    ? Encoding.Unicode.GetString(data, nameStart, nameBytes)
+                    : ResolveCompressedEncoding(model.StringEncoding).GetString(data, nameStart, nameBytes);
             }
             else
             {
-                nameEnd = 6;
+                nameStart = 6;
                 nameBytes = lch;
-                if (nameEnd + nameBytes > data.Length) return;
-                name = model.StringEncoding.GetString(data, nameEnd, nameBytes);
+                if (nameStart + nameBytes > data.Length) return;
+                name = model.StringEncoding.GetString(data, nameStart, nameBytes);
             }
 
             bool builtIn = (grbit & 0x20) != 0;
             string resolvedName = builtIn ? ResolveBuiltInName(name) : name;
 
-            int formulaOffset = nameEnd + nameBytes;
+            int formulaOffset = nameStart + nameBytes;
             byte[] formulaBytes = new byte[0];
             // The formula follows the name directly. If cce overruns the record, the formula stays
             // empty and the name is still recorded.
@@ -318,14 +318,14 @@ namespace TalveVia.Application.ExcelTools
             }
 
             bool hidden = (grbit & 0x01) != 0;
-            bool simpleFormula = model.BiffVersion >= 8 && data.Length >= 12
+            bool sheetScoped = model.BiffVersion >= 8 && data.Length >= 12
                 && LegacyBiffRecordReader.ReadUInt32(data, 8) != 0;
             bool refError = IsRefErrorFormula(formulaBytes);
             // Built-in names skip the repair-validity check because they are rewritten to _xlnm
             // forms.
             bool valid = builtIn || OpenXmlWorkbookIntegrityAnalyzer.IsValidDefinedNameForRepair(resolvedName);
 
-            names.Add(new LegacyDefinedName(resolvedName, hidden, builtIn, refError, valid, formulaBytes, simpleFormula));
+            names.Add(new LegacyDefinedName(resolvedName, hidden, builtIn, refError, valid, formulaBytes, sheetScoped));
         }
 
         // 内建名称 NAME 记录把 lch=1 的 _xlnm.Builtin_0x01 这类字面值存成单字符（chKey 如 0x01、0x06）。

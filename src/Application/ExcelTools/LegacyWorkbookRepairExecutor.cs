@@ -72,11 +72,11 @@ namespace TalveVia.Application.ExcelTools
                     foreach (string raw in action.Parameters)
                     {
                         int stringIndex;
-                        int unicodeFlags;
+                        int siblingIndex;
                         List<KeyValuePair<int, int>> runs;
                         // A single unparsable parameter rejects the whole run-order repair before
                         // anything is written.
-                        if (!LegacyRepairRuleCatalog.TryParseFrozenValues(raw, out stringIndex, out unicodeFlags, out runs))
+                        if (!LegacyRepairRuleCatalog.TryParseFrozenValues(raw, out stringIndex, out siblingIndex, out runs))
                         {
                             results.Add(new WorkbookRepairActionResult(
                                 "LEGACY_EDIT_FAILED",
@@ -87,7 +87,7 @@ namespace TalveVia.Application.ExcelTools
 
                         stringPlans.Add(new LegacySharedStringRunOrderRule.StringRepairPlan(
                             stringIndex,
-                            unicodeFlags,
+                            siblingIndex,
                             runs.Select(pair => new LegacySharedStringRunOrderRule.LegacyRunValue(
                                 pair.Key,
                                 pair.Value)).ToList().AsReadOnly(),
@@ -661,12 +661,12 @@ namespace TalveVia.Application.ExcelTools
                                 || model.Records[recordIndex + 1].Id == 255);
                         if (!hasString)
                         {
-                            byte[] fixed2 = (byte[])record.Data.Clone();
+                            byte[] clearedPayload = (byte[])record.Data.Clone();
                             for (int i = 6; i < 14; i++)
                             {
-                                fixed2[i] = 0;
+                                clearedPayload[i] = 0;
                             }
-                            return fixed2;
+                            return clearedPayload;
                         }
                     }
                 }
@@ -886,9 +886,9 @@ namespace TalveVia.Application.ExcelTools
                 {
                     break;
                 }
-                int formula1Length = (int)LegacyBiffRecordReader.ReadUInt32(result, position);
+                int blockLength = (int)LegacyBiffRecordReader.ReadUInt32(result, position);
                 position += 4;
-                int end = position + formula1Length;
+                int end = position + blockLength;
                 while (position + 2 <= Math.Min(end, result.Length))
                 {
                     ushort length = LegacyBiffRecordReader.ReadUInt16(result, position);
@@ -1020,7 +1020,7 @@ namespace TalveVia.Application.ExcelTools
         /// </summary>
         private static byte[] BuildExternSheetPayload(byte[] payload, LegacyWorkbookModel model, EditPlan plan)
         {
-            int cbert = model.BiffVersion >= 8 ? 6 : 8;
+            int entrySize = model.BiffVersion >= 8 ? 6 : 8;
             List<byte> survivors = new List<byte>();
             int kept = 0;
             for (int i = 0; i < model.ExternSheetEntries.Count; i++)
@@ -1033,7 +1033,7 @@ namespace TalveVia.Application.ExcelTools
                 LegacyExternSheetEntry entry = model.ExternSheetEntries[i];
                 // Entries the original payload could not hold end the copy. The count at offset 0
                 // reports only what was written.
-                if (2 + i * cbert + 6 > payload.Length)
+                if (2 + i * entrySize + 6 > payload.Length)
                 {
                     break;
                 }
@@ -1059,19 +1059,19 @@ namespace TalveVia.Application.ExcelTools
             int observedColumns = Math.Max(1, sheet.Cells.Max(cell => cell.Column));
             if (model.BiffVersion >= 8)
             {
-                byte[] replacement = new byte[14];
-                WriteUInt32(replacement, 0, 0);
-                WriteUInt32(replacement, 4, unchecked((uint)observedRows));
-                WriteUInt16(replacement, 8, 0);
-                WriteUInt16(replacement, 10, unchecked((ushort)observedColumns));
-                return replacement;
+                byte[] biff8Payload = new byte[14];
+                WriteUInt32(biff8Payload, 0, 0);
+                WriteUInt32(biff8Payload, 4, unchecked((uint)observedRows));
+                WriteUInt16(biff8Payload, 8, 0);
+                WriteUInt16(biff8Payload, 10, unchecked((ushort)observedColumns));
+                return biff8Payload;
             }
-            byte[] replacement2 = new byte[10];
-            WriteUInt16(replacement2, 0, 0);
-            WriteUInt16(replacement2, 2, unchecked((ushort)observedRows));
-            WriteUInt16(replacement2, 4, 0);
-            WriteUInt16(replacement2, 6, unchecked((ushort)observedColumns));
-            return replacement2;
+            byte[] biff5Payload = new byte[10];
+            WriteUInt16(biff5Payload, 0, 0);
+            WriteUInt16(biff5Payload, 2, unchecked((ushort)observedRows));
+            WriteUInt16(biff5Payload, 4, 0);
+            WriteUInt16(biff5Payload, 6, unchecked((ushort)observedColumns));
+            return biff5Payload;
         }
 
         /// <summary>
