@@ -73,7 +73,7 @@ namespace TalveVia.Application.ExcelTools
             var records = ReadRecords(filePath, out document, out error);
             if (records == null) return new EditResult(false, 0, error);
             int changedBytes = 0;
-            foreach (var record in records.Where(item => item.Id == 0x00FC))
+            foreach (var record in records.Where(item => item.Id == LegacyWorkbookReader.SstId))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var strings = LegacySharedStringReader.ReadStrings(record, new List<string>());
@@ -106,7 +106,7 @@ namespace TalveVia.Application.ExcelTools
             {
                 // Only ObjectType 2 entries are passed to the writer. Each keeps its bytes except
                 // the workbook stream, matched by exact name.
-                if (storage.ObjectType != 2) continue;
+                if (storage.ObjectType != CompoundObjectType.Stream) continue;
                 replacements.Add(new CompoundStreamInput(storage.Name,
                     string.Equals(storage.Name, workbookStream.Name, StringComparison.Ordinal) ? rebuilt : document.ReadStream(storage),
                     storage.DirectoryEntry));

@@ -179,7 +179,7 @@ namespace TalveVia.Application.ExcelTools
             var streams = new List<LegacyStreamFingerprint>();
             // Only directory entries with object type 2 are hashed. All other entries are left out
             // of Streams and of the VBA check.
-            foreach (var item in document.Streams.Where(item => item.ObjectType == 2))
+            foreach (var item in document.Streams.Where(item => item.ObjectType == CompoundObjectType.Stream))
             {
                 // A null read is treated as an empty stream, so it is listed with size 0 rather
                 // than skipped.
@@ -331,7 +331,7 @@ namespace TalveVia.Application.ExcelTools
             var stringFingerprints = new List<LegacyStringFingerprint>();
             var problems = new List<string>();
             var sstSegments = new List<LegacySstPayloadSegment>();
-            foreach (var record in model.Records.Where(item => item.Id == 0x00FC))
+            foreach (var record in model.Records.Where(item => item.Id == LegacyWorkbookReader.SstId))
             {
                 // The arrays are cloned so the segments do not share buffers with the model's
                 // records. Segment 0 is the SST payload; segments 1..n are its CONTINUE payloads

@@ -310,8 +310,8 @@ namespace TalveVia.Application.ExcelTools
                 var right = after.Names[index];
                 // Names are compared by position. Both the name and the formula bytes of entry i
                 // are covered by a 0x0018 "name.definition" declaration with target "name#i".
-                if (!string.Equals(left.Name, right.Name, StringComparison.Ordinal) && !IsDeclared(declared, 0x0018, "name.definition", "name#" + index.ToString(CultureInfo.InvariantCulture))) violations.Add("LEGACY/名称: 名称 #" + index.ToString(CultureInfo.InvariantCulture) + " 由 “" + left.Name + "” 变为 “" + right.Name + "”（未声明）。");
-                if (!string.Equals(left.FormulaSha256, right.FormulaSha256, StringComparison.OrdinalIgnoreCase) && !IsDeclared(declared, 0x0018, "name.definition", "name#" + index.ToString(CultureInfo.InvariantCulture))) violations.Add("LEGACY/名称: 名称 “" + left.Name + "” 的定义公式字节变化（未声明）。");
+                if (!string.Equals(left.Name, right.Name, StringComparison.Ordinal) && !IsDeclared(declared, LegacyWorkbookReader.NameId, "name.definition", "name#" + index.ToString(CultureInfo.InvariantCulture))) violations.Add("LEGACY/名称: 名称 #" + index.ToString(CultureInfo.InvariantCulture) + " 由 “" + left.Name + "” 变为 “" + right.Name + "”（未声明）。");
+                if (!string.Equals(left.FormulaSha256, right.FormulaSha256, StringComparison.OrdinalIgnoreCase) && !IsDeclared(declared, LegacyWorkbookReader.NameId, "name.definition", "name#" + index.ToString(CultureInfo.InvariantCulture))) violations.Add("LEGACY/名称: 名称 “" + left.Name + "” 的定义公式字节变化（未声明）。");
             }
         }
 
@@ -343,10 +343,10 @@ namespace TalveVia.Application.ExcelTools
         {
             switch (kind)
             {
-                case "xf": return 0x00E0;
-                case "font": return 0x0031;
+                case "xf": return LegacyWorkbookReader.XfId;
+                case "font": return LegacyWorkbookReader.FontId;
                 case "format": return 0x041E;
-                case "style": return 0x0293;
+                case "style": return LegacyWorkbookReader.StyleRecordId;
                 default: return 0;
             }
         }

@@ -163,7 +163,7 @@ namespace TalveVia.Application.ExcelTools
 
             // The "VBA" test already matches every name containing "_VBA_PROJECT". Any stream name
             // holding "vba" in any case sets the flag.
-            result.HasVbaOrMacros = document.Streams.Any(stream => stream.ObjectType == 2
+            result.HasVbaOrMacros = document.Streams.Any(stream => stream.ObjectType == CompoundObjectType.Stream
                 && (stream.Name.IndexOf("_VBA_PROJECT", StringComparison.OrdinalIgnoreCase) >= 0 || stream.Name.IndexOf("VBA", StringComparison.OrdinalIgnoreCase) >= 0));
 
             // A null read is passed on as an empty array, so the reader always receives a buffer.

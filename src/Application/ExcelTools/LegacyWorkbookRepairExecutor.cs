@@ -366,10 +366,10 @@ namespace TalveVia.Application.ExcelTools
             for (int i = 0; i < records.Count; i++)
             {
                 LegacyBiffLogicalRecord record = records[i];
-                if (record.Id == 24)
+                if (record.Id == LegacyWorkbookReader.NameId)
                 {
-                    // nameIndex counts record 24 in stream order and supbookIndex counts record
-                    // 430, so DefinedNames and Supbook.Index must follow the same record order for
+                    // nameIndex counts NAME records in stream order and supbookIndex counts SUPBOOK
+                    // records, so DefinedNames and Supbook.Index must follow the same record order for
                     // the drop sets to hit the right records.
                     if (plan.NameDropIndexes.Contains(nameIndex))
                     {
@@ -377,7 +377,7 @@ namespace TalveVia.Application.ExcelTools
                     }
                     nameIndex++;
                 }
-                else if (record.Id == 430)
+                else if (record.Id == LegacyWorkbookReader.SupbookId)
                 {
                     if (plan.SupbookDropIndexes.Contains(supbookIndex))
                     {
@@ -387,11 +387,11 @@ namespace TalveVia.Application.ExcelTools
                 }
                 if (plan.RequiresLegacyStructureNormalization)
                 {
-                    // Structure normalization drops every record 430 and 23 in substream 0,
+                    // Structure normalization drops every SUPBOOK and EXTERNSHEET record in substream 0,
                     // whatever the prune plan says. One generated pair is written back in their
                     // place before the first defined-name record, or before the EOF of substream 0
                     // when there is none.
-                    if (record.SubstreamIndex == 0 && (record.Id == 430 || record.Id == 23))
+                    if (record.SubstreamIndex == 0 && (record.Id == LegacyWorkbookReader.SupbookId || record.Id == LegacyWorkbookReader.ExternSheetId))
                     {
                         droppedRecords.Add(recordIndex);
                     }
@@ -399,15 +399,15 @@ namespace TalveVia.Application.ExcelTools
 
                 if (plan.RequiresLegacyStructureNormalization)
                 {
-                    // A record 519 or 255 is kept only when the record before it is a FORMULA
+                    // A STRING record or record 255 is kept only when the record before it is a FORMULA
                     // whose cached-result byte at offset 6 is 0, 1 or 2. Kinds 1 and 2 pair with the
                     // cache reset in MutatePayload, which clears that byte when no such record follows.
-                    if (record.Id == 519 || record.Id == 255)
+                    if (record.Id == LegacyWorkbookReader.StringId || record.Id == 255)
                     {
                         if (recordIndex > 0)
                         {
                             LegacyBiffLogicalRecord prev = records[recordIndex - 1];
-                            if (prev.Id != 6 || prev.Data.Length < 14 || (prev.Data[6] != 0 && prev.Data[6] != 1 && prev.Data[6] != 2))
+                            if (prev.Id != LegacyWorkbookReader.FormulaId || prev.Data.Length < 14 || (prev.Data[6] != 0 && prev.Data[6] != 1 && prev.Data[6] != 2))
                             {
                                 droppedRecords.Add(recordIndex);
                             }
@@ -448,10 +448,10 @@ namespace TalveVia.Application.ExcelTools
                     continue;
                 }
 
-                if (plan.RequiresLegacyStructureNormalization && !internalSupbookWritten && record.SubstreamIndex == 0 && (record.Id == 24 || record.IsEof))
+                if (plan.RequiresLegacyStructureNormalization && !internalSupbookWritten && record.SubstreamIndex == 0 && (record.Id == LegacyWorkbookReader.NameId || record.IsEof))
                 {
-                    // This is the size of the generated pair: the record 430 is a 4-byte header
-                    // plus 4 bytes, and the record 23 is a 4-byte header, a 2-byte count and 6
+                    // This is the size of the generated pair: the SUPBOOK record is a 4-byte header
+                    // plus 4 bytes, and the EXTERNSHEET record is a 4-byte header, a 2-byte count and 6
                     // bytes per entry. With 3 extern-sheet entries this is 8 + 6 + 18 = 32 bytes.
                     newPosition += 8 + 6 + model.ExternSheetEntries.Count * 6;
                     internalSupbookWritten = true;
@@ -491,20 +491,20 @@ namespace TalveVia.Application.ExcelTools
                     continue;
                 }
 
-                // Same condition as in the measuring pass. If substream 0 has no record 24,
+                // Same condition as in the measuring pass. If substream 0 has no NAME record,
                 // the pair is inserted before its EOF in both passes.
-                if (plan.RequiresLegacyStructureNormalization && !internalSupbookDone && record.SubstreamIndex == 0 && (record.Id == 24 || record.IsEof))
+                if (plan.RequiresLegacyStructureNormalization && !internalSupbookDone && record.SubstreamIndex == 0 && (record.Id == LegacyWorkbookReader.NameId || record.IsEof))
                 {
                     AppendInternalSupbook(builder, model);
                     internalSupbookDone = true;
                 }
 
                 byte[] payload = MutatePayload(record, i, model, plan, currentSheetIndex);
-                // Record 133 holds an absolute stream offset as a uint32 at payload offset 0.
+                // A BOUNDSHEET record holds an absolute stream offset as a uint32 at payload offset 0.
                 // Drops and insertions shift every later record, so the offset is replaced with
                 // its new position. The payload is cloned before writing so the model's bytes stay
                 // untouched.
-                if (record.Id == 133 && payload.Length >= 8)
+                if (record.Id == LegacyWorkbookReader.BoundSheetId && payload.Length >= 8)
                 {
                     int streamOffset = (int)LegacyBiffRecordReader.ReadUInt32(payload, 0);
                     int mapped;
@@ -628,19 +628,19 @@ namespace TalveVia.Application.ExcelTools
             EditPlan plan,
             int currentSheetIndex)
         {
-            if (record.Id == 23 && plan.RequiresExternalLinkPrune)
+            if (record.Id == LegacyWorkbookReader.ExternSheetId && plan.RequiresExternalLinkPrune)
             {
                 return BuildExternSheetPayload(record.Data, model, plan);
             }
             // model.SheetData is indexed with a position found in model.Sheets, so both lists must
             // hold the same sheets in the same order.
-            if (record.Id == 512
+            if (record.Id == LegacyWorkbookReader.DimensionsId
                 && currentSheetIndex >= 0
                 && plan.TrimmableSheetNames.Contains(model.SheetData[currentSheetIndex].Name))
             {
                 return BuildDimensionPayload(record.Data, model, model.SheetData[currentSheetIndex]);
             }
-            if (record.Id == 6)
+            if (record.Id == LegacyWorkbookReader.FormulaId)
             {
                 // In a FORMULA payload the token length is a uint16 at offset 20, and the tokens
                 // start at 22.
@@ -650,14 +650,14 @@ namespace TalveVia.Application.ExcelTools
                     return patched;
                 }
                 // Bytes 6 to 13 hold the cached result. Kinds 1 and 2 are cleared to zero when the
-                // next record is neither 519 nor 255.
+                // next record is neither a STRING record nor record 255.
                 if (plan.RequiresLegacyStructureNormalization && record.Data.Length >= 14)
                 {
                     byte kind = record.Data[6];
                     if (kind == 1 || kind == 2)
                     {
                         bool hasString = recordIndex + 1 < model.Records.Count
-                            && (model.Records[recordIndex + 1].Id == 519
+                            && (model.Records[recordIndex + 1].Id == LegacyWorkbookReader.StringId
                                 || model.Records[recordIndex + 1].Id == 255);
                         if (!hasString)
                         {
@@ -672,7 +672,7 @@ namespace TalveVia.Application.ExcelTools
                 }
                 return record.Data;
             }
-            if (record.Id == 190 && plan.RequiresLegacyStructureNormalization)
+            if (record.Id == LegacyWorkbookReader.MulBlankId && plan.RequiresLegacyStructureNormalization)
             {
                 byte[] rewritten = RewriteMulBlank(record.Data);
                 if (rewritten != null)
@@ -681,7 +681,7 @@ namespace TalveVia.Application.ExcelTools
                 }
                 return record.Data;
             }
-            if (record.Id == 24)
+            if (record.Id == LegacyWorkbookReader.NameId)
             {
                 byte[] patched = PatchNameDefinitionReferences(record.Data, model, plan);
                 if (patched != null)
@@ -690,7 +690,7 @@ namespace TalveVia.Application.ExcelTools
                 }
                 return record.Data;
             }
-            if (record.Id == 437)
+            if (record.Id == LegacyWorkbookReader.DataValidationId)
             {
                 byte[] patched = PatchDataValidationReferences(record.Data, model, plan);
                 if (patched != null)
@@ -944,17 +944,17 @@ namespace TalveVia.Application.ExcelTools
         {
             switch (id)
             {
-                case 0x0006: // FORMULA
-                case 0x00BD: // MULRK
-                case 0x00BE: // MULBLANK
-                case 0x00D6: // RSTRING
-                case 0x00FD: // LABELSST
-                case 0x0201: // BLANK
-                case 0x0203: // NUMBER
-                case 0x0204: // LABEL
-                case 0x0205: // BOOLERR
-                case 0x0208: // ROW
-                case 0x027E: // RK
+                case LegacyWorkbookReader.FormulaId: // FORMULA
+                case LegacyWorkbookReader.MulRkId: // MULRK
+                case LegacyWorkbookReader.MulBlankId: // MULBLANK
+                case LegacyWorkbookReader.RStringId: // RSTRING
+                case LegacyWorkbookReader.LabelSstId: // LABELSST
+                case LegacyWorkbookReader.BlankId: // BLANK
+                case LegacyWorkbookReader.NumberId: // NUMBER
+                case LegacyWorkbookReader.LabelBiff5Id: // LABEL
+                case LegacyWorkbookReader.BoolErrId: // BOOLERR
+                case LegacyWorkbookReader.RowId: // ROW
+                case LegacyWorkbookReader.RkId: // RK
                     return true;
                 default:
                     return false;
@@ -973,7 +973,7 @@ namespace TalveVia.Application.ExcelTools
                 return payload;
             }
             byte[] result = (byte[])payload.Clone();
-            if (recordId == 520)
+            if (recordId == LegacyWorkbookReader.RowId)
             {
                 if (result.Length >= 18)
                 {
@@ -983,7 +983,7 @@ namespace TalveVia.Application.ExcelTools
                     }
                 }
             }
-            else if (recordId == 189 || recordId == 190)
+            else if (recordId == LegacyWorkbookReader.MulRkId || recordId == LegacyWorkbookReader.MulBlankId)
             {
                 if (result.Length >= 8)
                 {

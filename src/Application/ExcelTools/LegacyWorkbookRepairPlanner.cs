@@ -78,7 +78,7 @@ namespace TalveVia.Application.ExcelTools
                     // Strings from every record with this id are flattened in record order, and
                     // that order is the one Analyze sees.
                     List<LegacySharedString> sharedStrings = records
-                        .Where(item => item.Id == 252)
+                        .Where(item => item.Id == LegacyWorkbookReader.SstId)
                         .SelectMany(item => LegacySharedStringReader.ReadStrings(
                             item, new List<string>()))
                         .ToList();
@@ -140,7 +140,7 @@ namespace TalveVia.Application.ExcelTools
         private static bool HasLegacyStructureDefects(LegacyWorkbookModel model)
         {
             if (model.Records.Any(record =>
-                record.Id == 6 && record.Data.Length >= 14
+                record.Id == LegacyWorkbookReader.FormulaId && record.Data.Length >= 14
                 && (record.Data[6] == 1 || record.Data[6] == 2)))
             {
                 return true;
@@ -153,7 +153,7 @@ namespace TalveVia.Application.ExcelTools
             }
 
             if (model.Records.Any(record =>
-                record.Id == 190
+                record.Id == LegacyWorkbookReader.MulBlankId
                 && record.Data.Length >= 8
                 && (record.Data.Length - 6) % 2 == 0
                 && (record.Data.Length - 6) % 6 != 0))
@@ -168,7 +168,7 @@ namespace TalveVia.Application.ExcelTools
         {
             List<string> defects = new List<string>();
             int missingStrings = model.Records.Count(record =>
-                record.Id == 6 && record.Data.Length >= 14
+                record.Id == LegacyWorkbookReader.FormulaId && record.Data.Length >= 14
                 && (record.Data[6] == 1 || record.Data[6] == 2));
             if (missingStrings > 0)
             {
@@ -183,7 +183,7 @@ namespace TalveVia.Application.ExcelTools
             }
 
             int badMulBlanks = model.Records.Count(record =>
-                record.Id == 190
+                record.Id == LegacyWorkbookReader.MulBlankId
                 && record.Data.Length >= 8
                 && (record.Data.Length - 6) % 2 == 0
                 && (record.Data.Length - 6) % 6 != 0);

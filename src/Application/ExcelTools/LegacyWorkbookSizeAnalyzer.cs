@@ -33,7 +33,7 @@ namespace TalveVia.Application.ExcelTools
             foreach (CompoundStreamInfo stream in document.Streams)
             {
                 // Only entries with ObjectType 2 are sized; every other entry is skipped.
-                if (stream.ObjectType != 2)
+                if (stream.ObjectType != CompoundObjectType.Stream)
                 {
                     continue;
                 }
