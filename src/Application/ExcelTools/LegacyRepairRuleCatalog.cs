@@ -30,7 +30,7 @@ namespace TalveVia.Application.ExcelTools
                     allowedChanges: new[]
                     {
                         new LegacyAllowedChange("field", LegacyWorkbookReader.SstId, "sst.richRun.charIndex", -1, string.Empty,
-                            "Excel 载入富文本时要求 rgRun 的 ich 字段非降序；P1 实验证明等长修正该字段即可恢复普通打开"),
+                            "Excel 载入富文本时要求 rgRun 的 ich 字段非降序；实验证明等长修正该字段即可恢复普通打开"),
                         new LegacyAllowedChange("field", LegacyWorkbookReader.SstId, "sst.richRun.fontIndex", -1, string.Empty,
                             "与 ich 同段写入的字体编号；只允许写回合法编号（跳过索引 4、上界为字体记录数）")
                     },

@@ -202,7 +202,7 @@ namespace TalveVia.Application.ExcelTools
                 if (!afterMap.TryGetValue(pair.Key, out afterRecord))
                 {
                     // A removed record needs a "record-remove" declaration targeting its identity.
-                    // An inserted record at 204 likewise needs "record-insert".
+                    // An inserted record, checked in the afterMap loop below, likewise needs "record-insert".
                     if (!IsDeclared(declared, pair.Value.RecordId, "record-remove", pair.Value.Identity))
                     {
                         violations.Add("LEGACY/记录: 原始记录 " + pair.Value.Identity + "（流偏移 " + pair.Value.StreamOffset.ToString(CultureInfo.InvariantCulture) + "，" + pair.Value.Kind + "）在修复结果中缺失。");
@@ -496,14 +496,14 @@ namespace TalveVia.Application.ExcelTools
                 for (int offset = 0; offset < bytesBefore.Payload.Length; offset++)
                 {
                     if (bytesBefore.Payload[offset] == bytesAfter.Payload[offset]) continue;
-                    // Byte keys are built from the before segment here but from the repaired
-                    // record at 392. A key only matches when the SST record and its continuations
+                    // Byte keys are built from the before segment here but from the rebuilt repaired SST
+                    // records in the loop above. A key only matches when the SST record and its continuations
                     // keep the same stream offset and segment numbering in both files.
                     string key = Key(bytesBefore.RecordStreamOffset, new PayloadCoordinate(bytesBefore.SegmentIndex, offset));
                     if (!allowed.Contains(key))
                     {
                         // Only the first 10 byte violations are added, but the counter keeps
-                        // counting. Wrong frozen bytes at 422 share the same cap.
+                        // counting. Wrong frozen bytes, reported in the else branch below, share the same cap.
                         if (emitted++ < 10) violations.Add("LEGACY/字节限定: SST 在段 " + segmentIndex.ToString(CultureInfo.InvariantCulture) + " 偏移 " + offset.ToString(CultureInfo.InvariantCulture) + " 处的字节发生变化，但不在冻结计划声明的格式段字段内（原 " + bytesBefore.Payload[offset].ToString("X2", CultureInfo.InvariantCulture) + " → " + bytesAfter.Payload[offset].ToString("X2", CultureInfo.InvariantCulture) + "）。");
                     }
                     else

@@ -8,7 +8,7 @@ using TalveVia.Domain.ExcelTools;
 namespace TalveVia.Application.ExcelTools
 {
     /// <summary>
-    /// Legacy BIFF .xls 工作簿的修复能力证明——只证明规则存在，不执行任何变更（v6.0 契约 §11）。
+    /// Legacy BIFF .xls 工作簿的修复能力证明——只证明规则存在，不执行任何变更。
     ///
     /// 设计原则：
     /// 1. 优先结构化读取 OLE/BIFF 记录，禁止把 .xls 当文本搜索；是否存在能力由"已证明规则"数量
@@ -16,7 +16,7 @@ namespace TalveVia.Application.ExcelTools
     /// 2. 每类 BIFF/OLE 对象必须逐项报告覆盖状态：完整 / 部分 / 问题 / 失败，
     ///    不允许静默跳过；未识别对象必须原字节保留，其内部引用没有证明不受影响时对应规则视为不准入。
     /// 3. 只做结构化证明，不复制猜测逻辑：不猜编码，不重建工作簿，
-    ///    记录级回写 BIFF 不由本能力承担（契约 §11.5 规定的写路径属于另一扇闸门）。
+    ///    记录级回写 BIFF 不由本能力承担（写路径属于另一扇闸门）。
     /// </summary>
     internal sealed class LegacyWorkbookRepairCapability
     {
@@ -40,7 +40,7 @@ namespace TalveVia.Application.ExcelTools
         /// <summary>
         /// 判断修复计划能否在该 .xls 上执行：
         /// 支持面条件统一由 <see cref="Evaluate(string, LegacyRepairEnablement)"/> 与规则目录给出，
-        /// 不在调用方重复编写（契约 §11.4）。
+        /// 不在调用方重复编写。
         /// </summary>
         /// <returns>拒绝执行的原因；null 表示可执行。</returns>
         public static string DescribeExecutionBlock(string filePath, TalveVia.Domain.ExcelTools.WorkbookRepairPlan plan, LegacyRepairEnablement enablement)
@@ -53,7 +53,7 @@ namespace TalveVia.Application.ExcelTools
             {
                 return "修复计划不包含任何动作。";
             }
-            // 未启用时一律关闭 Legacy 规则；只有正式入口按发布决定启用已证明规则（契约 §11.5）。
+            // 未启用时一律关闭 Legacy 规则；只有正式入口按发布决定启用已证明规则。
             if (enablement == LegacyRepairEnablement.Disabled)
             {
                 return "当前调用未启用 Legacy BIFF8 修复规则：本实例对 .xls 只诊断不修复（正式入口按发布决定启用已证明规则）。";
@@ -106,7 +106,7 @@ namespace TalveVia.Application.ExcelTools
         public bool CanRepairAny { get { return AllowedActionCodes.Count > 0; } }
 
         /// <summary>
-        /// 已知的 Legacy 支持面收敛到注册表（契约 §11.3：动作允许条件具名）：
+        /// 已知的 Legacy 支持面收敛到注册表（动作允许条件具名）：
         /// 动作码未登记即拒绝；已登记但前置条件未满足给出逐条原因。
         /// </summary>
         /// <returns>动作码不可执行的具体原因；null 表示可执行。</returns>
@@ -236,7 +236,7 @@ namespace TalveVia.Application.ExcelTools
                 coverage.Add(new LegacyCoverageItem("RichTextRunOrder", LegacyCoverageStatus.Complete, "富文本格式段字符索引均为非降序"));
             }
 
-            // 共享字符串/样式覆盖：报告实际读到的对象数（契约 §11.2）
+            // 共享字符串/样式覆盖：报告实际读到的对象数
             coverage.Add(new LegacyCoverageItem("SharedStrings", LegacyCoverageStatus.Complete,
                 "共享字符串 " + model.SharedStringCount.ToString("N0", CultureInfo.InvariantCulture) + " 条（唯一字符串按 CONTINUE 边界读取）"));
             coverage.Add(new LegacyCoverageItem("Styles", LegacyCoverageStatus.Complete,
@@ -260,7 +260,7 @@ namespace TalveVia.Application.ExcelTools
                     // equality.
                     if (ruleCode == "REPAIR_LEGACY_SHARED_STRING_RUN_ORDER")
                     {
-                        // 前置条件互斥（契约 §11.3）：实际无缺陷时禁止准入，避免"修复无变化"误导。
+                        // 前置条件互斥：实际无缺陷时禁止准入，避免"修复无变化"误导。
                         if (result.RichTextRunOrderViolationCount == 0)
                         {
                             blockers.Add("文件没有该规则针对的缺陷（富文本格式段字符索引已是非降序），无需修复");
@@ -288,7 +288,7 @@ namespace TalveVia.Application.ExcelTools
             return result;
         }
 
-        /// <summary>契约 §11.2：覆盖检查未完整完成前禁止生成可执行的工作簿动作。</summary>
+        /// <summary>覆盖检查未完整完成前禁止生成可执行的工作簿动作。</summary>
         public string DescribeCoverageGateReason()
         {
             // Only Failed items count here; Partial and Problem items pass the gate.
