@@ -200,8 +200,9 @@ namespace TalveVia.Application.ExcelTools
     internal static class LegacySharedStringReader
     {
         /// <summary>
-        /// 0–3 are accepted whatever fontCount is, 4 never is, and values above 4 pass up to
-        /// fontCount inclusive. With fontCount 6, the indices 0–3, 5 and 6 pass.
+        /// A fontCount of 0 or less rejects every index, and a negative index is always rejected.
+        /// Otherwise 0–3 are accepted whatever fontCount is, 4 never is, and values above 4 pass
+        /// up to fontCount inclusive. With fontCount 6, the indices 0–3, 5 and 6 pass.
         /// </summary>
         internal static bool IsValidRichRunFontIndex(int fontIndex, int fontCount)
         {

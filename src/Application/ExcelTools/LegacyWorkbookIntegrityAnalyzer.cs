@@ -151,7 +151,7 @@ namespace TalveVia.Application.ExcelTools
 
             foreach (var sheet in workbook.SheetData)
             {
-                // Declared bounds are 0-based, so 60000 means row 60,001 and 200 means column 201.
+                // Declared bounds are 1-based, so 60000 means row 60,000 and 200 means column 200.
                 // The issue fires only when 1 to 10,000 cells were read. A sheet with no readable
                 // cells, or a denser sheet, is never reported here.
                 if (sheet.DeclaredLastRow >= 60000 || sheet.DeclaredLastColumn >= 200)

@@ -196,10 +196,10 @@ namespace TalveVia.Application.ExcelTools
         public string Name { get; set; } = string.Empty;
         /// <summary>子流类型：0x0010 工作表，0x0020 图表，0x0040 宏表，0x0006 VBE 模块等。</summary>
         public int SubstreamType { get; set; }
-        /// <summary>声明的使用区域（first/last 行与列，0 基）。</summary>
+        /// <summary>声明的使用区域（first/last 行与列，1 基）。</summary>
         public int DeclaredFirstRow { get; set; }
         /// <summary>
-        /// Declared bounds are 0-based. The analyzer treats 60000 or more here (row 60,001 onward),
+        /// Declared bounds are 1-based. The analyzer treats 60000 or more here (row 60,000 onward),
         /// or 200 or more in DeclaredLastColumn, as a possibly inflated range.
         /// </summary>
         public int DeclaredLastRow { get; set; }
