@@ -2173,14 +2173,14 @@ namespace TalveVia.Application.ExcelTools
                 return null;
             }
 
-            var nr2 = Math.Min(r2, Math.Max(r1, maxRow));
-            var nc2 = Math.Min(c2, Math.Max(c1, maxColumn));
-            if (nr2 < r1 || nc2 < c1)
+            var clampedEndRow = Math.Min(r2, Math.Max(r1, maxRow));
+            var clampedEndColumn = Math.Min(c2, Math.Max(c1, maxColumn));
+            if (clampedEndRow < r1 || clampedEndColumn < c1)
             {
                 return null;
             }
 
-            return nr2 == r1 && nc2 == c1 ? EditorFormatCell(r1, c1) : EditorFormatCell(r1, c1) + ":" + EditorFormatCell(nr2, nc2);
+            return clampedEndRow == r1 && clampedEndColumn == c1 ? EditorFormatCell(r1, c1) : EditorFormatCell(r1, c1) + ":" + EditorFormatCell(clampedEndRow, clampedEndColumn);
         }
 
         private static bool EditorHasCellContent(XElement cell)
@@ -2848,16 +2848,16 @@ namespace TalveVia.Application.ExcelTools
                 var changed = false;
                 foreach (var controls in document.Descendants(Spreadsheet + "controls").ToList())
                 {
-                    var direct = controls.Descendants(Spreadsheet + "control").ToList();
-                    if (direct.Count == 0) continue;
-                    var invalid = direct.Where(item =>
+                    var allControls = controls.Descendants(Spreadsheet + "control").ToList();
+                    if (allControls.Count == 0) continue;
+                    var invalid = allControls.Where(item =>
                     {
                         var id = item.Attributes().FirstOrDefault(attribute => attribute.Name.LocalName == "id");
                         return !validIds.Contains(id == null ? string.Empty : id.Value);
                     }).ToList();
                     if (invalid.Count == 0) continue;
 
-                    if (invalid.Count == direct.Count)
+                    if (invalid.Count == allControls.Count)
                     {
                         controls.Remove();
                         removedControls += invalid.Count;

@@ -602,12 +602,12 @@ namespace TalveVia.Application.ExcelTools
                     "检测到 " + countMismatches.Count + " 个样式区块的 count 与实际子项数量不一致。",
                     "可根据实际 XML 子项数量重写 count；该操作不改变样式内容。");
             }
-            int styleUniqueCount;
+            int totalComponents;
             var duplicateComponentCount = OpenXmlPackageRepairPlanner.CountDuplicateStyleComponents(
-                archive, out styleUniqueCount);
+                archive, out totalComponents);
             // The issue is reported at 100 or more duplicates, or at any duplicate once there are
             // more than 1,000 unique components.
-            if (duplicateComponentCount >= 100 || (styleUniqueCount > 1000 && duplicateComponentCount > 0))
+            if (duplicateComponentCount >= 100 || (totalComponents > 1000 && duplicateComponentCount > 0))
             {
                 Add(issues, "DUPLICATE_STYLE_COMPONENTS", "样式", DiagnosticSeverity.Warning, "xl/styles.xml",
                     "检测到 " + duplicateComponentCount.ToString("N0", CultureInfo.InvariantCulture)

@@ -518,7 +518,7 @@ namespace TalveVia.Application.ExcelTools
                             // its end tag.
                             bool formulaInCell = inCell;
                             bool formulaDataValidation = !formulaInCell && dataValidationDepth > 0;
-                            bool isSharedFollower = string.Equals(reader.GetAttribute("t"), "shared", StringComparison.OrdinalIgnoreCase);
+                            bool isShared = string.Equals(reader.GetAttribute("t"), "shared", StringComparison.OrdinalIgnoreCase);
                             string sharedId = reader.GetAttribute("si") ?? string.Empty;
                             // ReadElementText leaves the reader on the node after the
                             // end tag, so advance is cleared to keep the loop from calling Read
@@ -532,7 +532,7 @@ namespace TalveVia.Application.ExcelTools
                                 // Any non-empty shared f with an external reference is stored
                                 // under its si, and a later one with the same si replaces the
                                 // earlier one.
-                                if (local == "f" && isSharedFollower && ExternalReference.IsMatch(formulaText))
+                                if (local == "f" && isShared && ExternalReference.IsMatch(formulaText))
                                     sharedLeaders[sharedId] = formulaText;
                                 if (formulaInCell) cellConsumers.Add(formulaText);
                                 else yield return new FormulaConsumer
@@ -545,7 +545,7 @@ namespace TalveVia.Application.ExcelTools
                                     IsDataValidation = formulaDataValidation
                                 };
                             }
-                            else if (local == "f" && isSharedFollower)
+                            else if (local == "f" && isShared)
                             {
                                 // A follower inside a cell waits in cellFollowers until the cell
                                 // closes, when its reference and cached-value state are known.

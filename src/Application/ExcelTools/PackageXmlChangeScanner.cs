@@ -373,16 +373,16 @@ namespace TalveVia.Application.ExcelTools {
                 // rather than a removal plus an addition. Example: before r=1,r=2 against after
                 // r=1,r=3 pairs r=2 with r=3 and reports r 2→3.
                 var unmatchedAfter = afterItems.Where(item => !matchedAfter.Contains(item.Index)).ToList();
-                int paired0 = Math.Min(unmatchedBefore.Count, unmatchedAfter.Count);
-                for (int i = 0; i < paired0; i++) {
+                int leftoverPairCount = Math.Min(unmatchedBefore.Count, unmatchedAfter.Count);
+                for (int i = 0; i < leftoverPairCount; i++) {
                     result.Add(Tuple.Create(unmatchedBefore[i].Element, unmatchedAfter[i].Element, unmatchedBefore[i].Index));
                 }
                 // Ordinals for these unmatched elements are their positions among all siblings of
                 // the parent.
-                for (int i = paired0; i < unmatchedBefore.Count; i++) {
+                for (int i = leftoverPairCount; i < unmatchedBefore.Count; i++) {
                     result.Add(Tuple.Create(unmatchedBefore[i].Element, (XElement)null, unmatchedBefore[i].Index));
                 }
-                for (int i = paired0; i < unmatchedAfter.Count; i++) {
+                for (int i = leftoverPairCount; i < unmatchedAfter.Count; i++) {
                     result.Add(Tuple.Create((XElement)null, unmatchedAfter[i].Element, unmatchedAfter[i].Index));
                 }
                 return;

@@ -2564,29 +2564,29 @@ namespace TalveVia.Application.ExcelTools
             }
 
             var kept = new Dictionary<string, int>(StringComparer.Ordinal);
-            var originals = new List<XElement>();
-            var renumbered = cellXfs.Elements().ToList();
-            for (var index = 0; index < renumbered.Count; index++)
+            var unique = new List<XElement>();
+            var existing = cellXfs.Elements().ToList();
+            for (var index = 0; index < existing.Count; index++)
             {
-                var key = renumbered[index].ToString(SaveOptions.DisableFormatting);
+                var key = existing[index].ToString(SaveOptions.DisableFormatting);
                 int target;
                 if (!kept.TryGetValue(key, out target))
                 {
-                    target = originals.Count;
+                    target = unique.Count;
                     kept[key] = target;
-                    originals.Add(new XElement(renumbered[index]));
+                    unique.Add(new XElement(existing[index]));
                 }
 
                 remap[index] = target;
             }
 
             cellXfs.Elements().Remove();
-            foreach (var item in originals)
+            foreach (var item in unique)
             {
                 cellXfs.Add(item);
             }
 
-            cellXfs.SetAttributeValue("count", originals.Count);
+            cellXfs.SetAttributeValue("count", unique.Count);
             return remap;
         }
 
@@ -2634,27 +2634,27 @@ namespace TalveVia.Application.ExcelTools
                 return;
             }
 
-            var renumbered = cellXfs.Elements().ToList();
-            var retained = new HashSet<int>(usedIndexes.Where(index => index >= 0 && index < renumbered.Count));
+            var existing = cellXfs.Elements().ToList();
+            var retained = new HashSet<int>(usedIndexes.Where(index => index >= 0 && index < existing.Count));
             retained.Add(0);
-            var originals = new List<XElement>();
-            for (var index = 0; index < renumbered.Count; index++)
+            var kept = new List<XElement>();
+            for (var index = 0; index < existing.Count; index++)
             {
                 if (!retained.Contains(index))
                 {
                     continue;
                 }
 
-                originals.Add(new XElement(renumbered[index]));
+                kept.Add(new XElement(existing[index]));
             }
 
             cellXfs.Elements().Remove();
-            foreach (var item in originals)
+            foreach (var item in kept)
             {
                 cellXfs.Add(item);
             }
 
-            cellXfs.SetAttributeValue("count", originals.Count);
+            cellXfs.SetAttributeValue("count", kept.Count);
         }
 
         /// <summary>
@@ -2689,16 +2689,16 @@ namespace TalveVia.Application.ExcelTools
 
             // This runs before the surviving named styles add their xfIds below, so a removed
             // style's entry is dropped as well.
-            foreach (var styleName in cellStyles.Elements().ToList())
+            foreach (var cellStyle in cellStyles.Elements().ToList())
             {
-                var tokenName = (string)styleName.Attribute("name") ?? string.Empty;
+                var name = (string)cellStyle.Attribute("name") ?? string.Empty;
                 int referencedXf;
-                if (styleName.Attribute("builtinId") == null
-                    && !string.Equals(tokenName, "Normal", StringComparison.OrdinalIgnoreCase)
-                    && int.TryParse((string)styleName.Attribute("xfId"), out referencedXf)
+                if (cellStyle.Attribute("builtinId") == null
+                    && !string.Equals(name, "Normal", StringComparison.OrdinalIgnoreCase)
+                    && int.TryParse((string)cellStyle.Attribute("xfId"), out referencedXf)
                     && !retained.Contains(referencedXf))
                 {
-                    styleName.Remove();
+                    cellStyle.Remove();
                 }
             }
 
@@ -2712,8 +2712,8 @@ namespace TalveVia.Application.ExcelTools
                 }
             }
 
-            var renamedMap = new Dictionary<int, int>();
-            var renamedStyles = new List<XElement>();
+            var indexMap = new Dictionary<int, int>();
+            var retainedStyleXfs = new List<XElement>();
             for (var index = 0; index < styleXfs.Count; index++)
             {
                 if (!retained.Contains(index))
@@ -2721,27 +2721,27 @@ namespace TalveVia.Application.ExcelTools
                     continue;
                 }
 
-                renamedMap[index] = renamedStyles.Count;
-                renamedStyles.Add(new XElement(styleXfs[index]));
+                indexMap[index] = retainedStyleXfs.Count;
+                retainedStyleXfs.Add(new XElement(styleXfs[index]));
             }
 
             foreach (var attribute in cellStyles.Elements().Attributes("xfId").Concat(cellXfs == null ? Enumerable.Empty<XAttribute>() : cellXfs.Elements().Attributes("xfId")))
             {
                 int formerReference;
                 int newReference;
-                if (int.TryParse(attribute.Value, out formerReference) && renamedMap.TryGetValue(formerReference, out newReference))
+                if (int.TryParse(attribute.Value, out formerReference) && indexMap.TryGetValue(formerReference, out newReference))
                 {
                     attribute.Value = newReference.ToString();
                 }
             }
 
             cellStyleXfs.Elements().Remove();
-            foreach (var item in renamedStyles)
+            foreach (var item in retainedStyleXfs)
             {
                 cellStyleXfs.Add(item);
             }
 
-            cellStyleXfs.SetAttributeValue("count", renamedStyles.Count);
+            cellStyleXfs.SetAttributeValue("count", retainedStyleXfs.Count);
             cellStyles.SetAttributeValue("count", cellStyles.Elements().Count());
         }
 
