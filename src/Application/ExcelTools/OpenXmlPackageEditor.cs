@@ -581,8 +581,7 @@ namespace TalveVia.Application.ExcelTools
             // Names that point at a removed link are deleted before the remap runs. After the
             // remap, a name that used the removed [2] and one that used [3], now renumbered to
             // [2], would look the same.
-            var removedNames = RemoveDefinedNamesReferencingIndexes(workbook, removedOriginalIndexes);
-            removedNameCount = removedNames;
+            removedNameCount = RemoveDefinedNamesReferencingIndexes(workbook, removedOriginalIndexes);
             foreach (var empty in workbook.Descendants(Spreadsheet + "externalReferences").Where(item => !item.Elements().Any()).ToList())
             {
                 empty.Remove();

@@ -575,7 +575,7 @@ namespace TalveVia.Application.ExcelTools
             var contractViolations = WorkbookRepairChangeContractValidator.Verify(
                 sourcePath, workingPath, plan, before?.RepairAnalysis, contracts, cancellationToken);
             var contentPreserved = contentMatches && contractViolations.Count == 0;
-            var repairValidation = new WorkbookRepairValidation(
+            return new WorkbookRepairValidation(
                 sourceUnchanged,
                 actionsApplied,
                 targetedIssuesResolved,
@@ -594,7 +594,6 @@ namespace TalveVia.Application.ExcelTools
                     diagnosticResults,
                     contractViolations),
                 diagnosticResults);
-            return repairValidation;
         }
 
         private static IReadOnlyList<WorkbookDiagnosticValidationResult> BuildDiagnosticResults(
