@@ -180,7 +180,7 @@ namespace TalveVia.Application.ExcelTools
         /// True if residue metadata or a parseable empty cell lies more than
         /// distanceThreshold rows/columns outside the real content extent.
         /// </summary>
-        internal static bool HasDistantFormatting(ZipArchiveEntry entry, Facts facts, int distanceThreshold = 20)
+        internal static bool HasDistantFormatting(ZipArchiveEntry entry, Facts facts, int distanceThreshold = OpenXmlPackageRepairPlanner.DistantFormattingThreshold)
         {
             // A sheet with no content cell has no extent to measure from, so it reports false even
             // when formatted empty cells exist.

@@ -978,7 +978,7 @@ namespace TalveVia.Application.ExcelTools
                                     // HandleCell returns true when it consumed the whole cell with
                                     // ReadOuterXml and left the reader on the next node. In that
                                     // case the loop must not Read again.
-                                    advanced = !HandleCell(reader, writer, bounds, 20, ref changed);
+                                    advanced = !HandleCell(reader, writer, bounds, OpenXmlPackageRepairPlanner.DistantFormattingThreshold, ref changed);
                                 }
                                 else if (local == "dimension")
                                 {
@@ -1007,7 +1007,7 @@ namespace TalveVia.Application.ExcelTools
                                     // MaxColumn + 20. Example: with MaxColumn 10, "1:16384"
                                     // becomes "1:10" and "1:30" stays. The new span always starts
                                     // at column 1.
-                                    if (!string.IsNullOrEmpty(spans) && MaxSpanColumn(spans) > bounds.MaxColumn + 20)
+                                    if (!string.IsNullOrEmpty(spans) && MaxSpanColumn(spans) > bounds.MaxColumn + OpenXmlPackageRepairPlanner.DistantFormattingThreshold)
                                     {
                                         WriteStartElementWithAttribute(
                                             reader,
@@ -1032,7 +1032,7 @@ namespace TalveVia.Application.ExcelTools
                                         // removed. A col with min 5 and max 16384 gets max 10. A
                                         // col with min 28 and max 16384 gets max 28, because max
                                         // never drops below min.
-                                        if (minCol > bounds.MaxColumn + 20)
+                                        if (minCol > bounds.MaxColumn + OpenXmlPackageRepairPlanner.DistantFormattingThreshold)
                                         {
                                             changed = true;
                                             // An empty col leaves advanced true, so the loop's
@@ -1044,7 +1044,7 @@ namespace TalveVia.Application.ExcelTools
                                             break;
                                         }
 
-                                        if (maxCol > bounds.MaxColumn + 20)
+                                        if (maxCol > bounds.MaxColumn + OpenXmlPackageRepairPlanner.DistantFormattingThreshold)
                                         {
                                             WriteStartElementWithAttribute(
                                                 reader,
@@ -1074,7 +1074,7 @@ namespace TalveVia.Application.ExcelTools
                                             bounds.MinColumn,
                                             bounds.MaxRow,
                                             bounds.MaxColumn,
-                                            20);
+                                            OpenXmlPackageRepairPlanner.DistantFormattingThreshold);
                                         if (truncated != null)
                                         {
                                             retained.Add(truncated);
@@ -2010,7 +2010,7 @@ namespace TalveVia.Application.ExcelTools
 
                 // HasDistantFormatting, with the same distance of 20, gates the in-memory rewrite,
                 // so a part without distant formatting is not rewritten.
-                if (!OpenXmlPackageRepairPlanner.HasDistantFormatting(document, 20)
+                if (!OpenXmlPackageRepairPlanner.HasDistantFormatting(document, OpenXmlPackageRepairPlanner.DistantFormattingThreshold)
                     || !RewriteDistantFormatting(document))
                 {
                     continue;
@@ -2063,10 +2063,10 @@ namespace TalveVia.Application.ExcelTools
                     continue;
                 }
 
-                if (reference.Item1 > maxRow + 20 ||
-                    reference.Item2 > maxColumn + 20 ||
-                    reference.Item1 < minRow - 20 ||
-                    reference.Item2 < minColumn - 20)
+                if (reference.Item1 > maxRow + OpenXmlPackageRepairPlanner.DistantFormattingThreshold ||
+                    reference.Item2 > maxColumn + OpenXmlPackageRepairPlanner.DistantFormattingThreshold ||
+                    reference.Item1 < minRow - OpenXmlPackageRepairPlanner.DistantFormattingThreshold ||
+                    reference.Item2 < minColumn - OpenXmlPackageRepairPlanner.DistantFormattingThreshold)
                 {
                     cell.Remove();
                     changed = true;
@@ -2085,7 +2085,7 @@ namespace TalveVia.Application.ExcelTools
             foreach (var row in document.Descendants(Spreadsheet + "row"))
             {
                 var spans = (string)row.Attribute("spans") ?? string.Empty;
-                if (spans.Length > 0 && MaxSpanColumn(spans) > maxColumn + 20)
+                if (spans.Length > 0 && MaxSpanColumn(spans) > maxColumn + OpenXmlPackageRepairPlanner.DistantFormattingThreshold)
                 {
                     // The span restarts at column 1 even when the content begins further right.
                     row.SetAttributeValue("spans", "1:" + maxColumn);
@@ -2098,12 +2098,12 @@ namespace TalveVia.Application.ExcelTools
                 if (int.TryParse((string)column.Attribute("min") ?? string.Empty, out var minCol) &&
                     int.TryParse((string)column.Attribute("max") ?? string.Empty, out var maxCol))
                 {
-                    if (minCol > maxColumn + 20)
+                    if (minCol > maxColumn + OpenXmlPackageRepairPlanner.DistantFormattingThreshold)
                     {
                         column.Remove();
                         changed = true;
                     }
-                    else if (maxCol > maxColumn + 20)
+                    else if (maxCol > maxColumn + OpenXmlPackageRepairPlanner.DistantFormattingThreshold)
                     {
                         column.SetAttributeValue("max", Math.Max(minCol, maxColumn));
                         changed = true;
@@ -2116,7 +2116,7 @@ namespace TalveVia.Application.ExcelTools
                 var ranges = new List<string>();
                 foreach (var range in ((string)conditional.Attribute("sqref") ?? string.Empty).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    var truncated = EditorTruncateRange(range, minRow, minColumn, maxRow, maxColumn, 20);
+                    var truncated = EditorTruncateRange(range, minRow, minColumn, maxRow, maxColumn, OpenXmlPackageRepairPlanner.DistantFormattingThreshold);
                     if (truncated != null)
                     {
                         ranges.Add(truncated);

@@ -931,7 +931,7 @@ namespace TalveVia.Application.ExcelTools
                     // passed to the cache after five samples are held; only the listed locations
                     // are capped.
                     if (cache.GetDistantFormatting(normalized, () =>
-                            OpenXmlDistantFormattingScanner.HasDistantFormatting(entry, facts, 20))
+                            OpenXmlDistantFormattingScanner.HasDistantFormatting(entry, facts, OpenXmlPackageRepairPlanner.DistantFormattingThreshold))
                         && samples.Count < 5) samples.Add(normalized);
                     continue;
                 }
@@ -939,7 +939,7 @@ namespace TalveVia.Application.ExcelTools
                 catch { continue; }
                 if (document == null) continue;
                 if (cache.GetDistantFormatting(normalized, () =>
-                        OpenXmlPackageRepairPlanner.HasDistantFormatting(document, 20))
+                        OpenXmlPackageRepairPlanner.HasDistantFormatting(document, OpenXmlPackageRepairPlanner.DistantFormattingThreshold))
                     && samples.Count < 5) samples.Add(normalized);
             }
             if (samples.Count == 0) return;

@@ -1167,7 +1167,7 @@ namespace TalveVia.Application.ExcelTools
             if (codes.Contains("TRIM_INFLATED_USED_RANGE") || codes.Contains("TRIM_DISTANT_FORMATTING"))
             {
                 var bounds = DeriveContentBounds(beforeDoc);
-                var threshold = codes.Contains("TRIM_DISTANT_FORMATTING") ? 20 : 0;
+                var threshold = codes.Contains("TRIM_DISTANT_FORMATTING") ? OpenXmlPackageRepairPlanner.DistantFormattingThreshold : 0;
                 var trimmed = FormatRange(bounds.Item1, bounds.Item2, bounds.Item3, bounds.Item4);
 
                 approved.Add(change => IsTrimmedCellRemoval(change, beforeDoc, bounds, threshold));
@@ -1514,7 +1514,7 @@ namespace TalveVia.Application.ExcelTools
             }
 
             return string.Equals(change.NewValue, "1:" + maxColumn.ToString(), StringComparison.Ordinal)
-                && MaxSpanColumn(change.OldValue) > maxColumn + 20;
+                && MaxSpanColumn(change.OldValue) > maxColumn + OpenXmlPackageRepairPlanner.DistantFormattingThreshold;
         }
 
         /// <summary>

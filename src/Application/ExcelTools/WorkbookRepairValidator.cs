@@ -392,7 +392,7 @@ namespace TalveVia.Application.ExcelTools
                         if (cache != null && cache.IsLargePart(entry))
                         {
                             OpenXmlDistantFormattingScanner.Facts facts = OpenXmlDistantFormattingScanner.ScanFacts(entry);
-                            if (OpenXmlDistantFormattingScanner.HasDistantFormatting(entry, facts, 20))
+                            if (OpenXmlDistantFormattingScanner.HasDistantFormatting(entry, facts, OpenXmlPackageRepairPlanner.DistantFormattingThreshold))
                             {
                                 return "远距格式残留仍存在: " + part;
                             }
@@ -401,7 +401,7 @@ namespace TalveVia.Application.ExcelTools
                         XDocument document;
                         try { document = OpenXmlPackageRepairPlanner.LoadCached(entry, cache); }
                         catch { continue; }
-                        if (document != null && OpenXmlPackageRepairPlanner.HasDistantFormatting(document, 20))
+                        if (document != null && OpenXmlPackageRepairPlanner.HasDistantFormatting(document, OpenXmlPackageRepairPlanner.DistantFormattingThreshold))
                         {
                             return "远距格式残留仍存在: " + part;
                         }
