@@ -433,8 +433,9 @@ namespace TalveVia.Application.ExcelTools
 
             /// <summary>
             /// The output depends only on the mode; the original '$' markers are dropped. For
-            /// example, "$a$1" with RelativeRowAbsoluteColumn becomes "$A1". Any other mode gives a
-            /// fully relative reference.
+            /// example, "$a$1" with RelativeRowAbsoluteColumn becomes "$A1". Absolute marks both
+            /// the column and the row, AbsoluteRowRelativeColumn only the row, and Relative, or any
+            /// other value, gives a fully relative reference.
             /// </summary>
             public string Format(FormulaReferenceMode mode)
             {

@@ -606,7 +606,7 @@ namespace TalveVia.Application.ExcelTools
             var duplicateComponentCount = OpenXmlPackageRepairPlanner.CountDuplicateStyleComponents(
                 archive, out totalComponents);
             // The issue is reported at 100 or more duplicates, or at any duplicate once there are
-            // more than 1,000 unique components.
+            // more than 1,000 fonts, fills and borders in total, duplicates included.
             if (duplicateComponentCount >= 100 || (totalComponents > 1000 && duplicateComponentCount > 0))
             {
                 Add(issues, "DUPLICATE_STYLE_COMPONENTS", "样式", DiagnosticSeverity.Warning, "xl/styles.xml",

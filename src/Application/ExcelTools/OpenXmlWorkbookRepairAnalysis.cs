@@ -791,8 +791,8 @@ namespace TalveVia.Application.ExcelTools
         }
 
         // Deterministically derives a valid workbook defined-name identifier
-        // from an invalid original token. Punctuation is normalized before the
-        // name start is checked; a leading '\\' is accepted.
+        // from an invalid original token. Punctuation, '\\' included, becomes '_'
+        // before the name start is checked, so a leading '\\' ends up as '_'.
         internal static string CreateUniqueDefinedName(string original, ISet<string> used)
         {
             var normalized = new StringBuilder();

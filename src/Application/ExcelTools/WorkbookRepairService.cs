@@ -195,7 +195,7 @@ namespace TalveVia.Application.ExcelTools
             try { cancellationToken.ThrowIfCancellationRequested(); }
             catch (OperationCanceledException) { return CancelledResult(sourcePath, "请求在开始前已取消。"); }
 
-            // 步骤 1：拷贝前先核算源文件内容指纹，与诊断计划交叉验证
+            // 拷贝前先核算源文件内容指纹，与诊断计划交叉验证
             var initialSourceHash = OpenXmlWorkbookContentSnapshotter.ComputeFileSha256(sourcePath);
             // A plan without a snapshot is rejected like a changed file, so repair never proceeds
             // without a hash to compare against.
@@ -233,7 +233,7 @@ namespace TalveVia.Application.ExcelTools
                 File.Copy(sourcePath, workingPath, false);
                 long guardAndCopyMs = timer.ElapsedMilliseconds;
 
-                // 步骤 2：拷贝完成后立刻二次校验，确保工作副本与源完全一致
+                // 拷贝完成后立刻二次校验，确保工作副本与源完全一致
                 var workingHash = OpenXmlWorkbookContentSnapshotter.ComputeFileSha256(workingPath);
                 if (!string.Equals(workingHash, initialSourceHash, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException("修复副本与源文件不一致，已中止修复，请重新诊断后再试。");
@@ -291,7 +291,7 @@ namespace TalveVia.Application.ExcelTools
                         ?? _snapshotter.Capture(workingPath, validationProfile.Projection);
                 }
 
-                // 步骤 3：执行修复动作
+                // 执行修复动作
                 Report(progress, "正在执行安全修复动作...");
                 timer.Restart();
                 try { cancellationToken.ThrowIfCancellationRequested(); }
@@ -312,7 +312,7 @@ namespace TalveVia.Application.ExcelTools
                 // Failed, not Cancelled.
                 long editorMs = timer.ElapsedMilliseconds;
 
-                // 步骤 4：验证工作副本
+                // 验证工作副本
                 Report(progress, "正在验证修复结果...");
                 timer.Restart();
                 try { cancellationToken.ThrowIfCancellationRequested(); }
@@ -357,7 +357,7 @@ namespace TalveVia.Application.ExcelTools
                         validation,
                         "修复副本未通过离线验证，未生成可用的修复文件。");
 
-                // 步骤 5：原子保存（写入目标时再次确认目标路径仍未被占用）
+                // 原子保存（写入目标时再次确认目标路径仍未被占用）
                 Report(progress, "正在原子写入修复文件...");
                 timer.Restart();
                 var commitGate = new WorkbookCommitGate(cancellationToken);
