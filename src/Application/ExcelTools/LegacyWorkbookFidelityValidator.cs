@@ -415,7 +415,7 @@ namespace TalveVia.Application.ExcelTools
                 // for "string#i". Either the charIndex field or the fontIndex field is enough.
                 if (!string.Equals(left.Runs, right.Runs, StringComparison.Ordinal))
                 {
-                    string runDelta = IsDeclared(declared, 0x00FC, "sst.richRun.charIndex", target) || IsDeclared(declared, 0x00FC, "sst.richRun.fontIndex", target)
+                    string runDelta = IsDeclared(declared, LegacyWorkbookReader.SstId, "sst.richRun.charIndex", target) || IsDeclared(declared, LegacyWorkbookReader.SstId, "sst.richRun.fontIndex", target)
                         ? string.Empty
                         : "（" + Describe(left.Runs) + " → " + Describe(right.Runs) + "），没有对应的允许变化声明";
                     if (!string.IsNullOrEmpty(runDelta)) violations.Add("LEGACY/共享字符串: 字符串 #" + index.ToString(CultureInfo.InvariantCulture) + " 的富文本格式段变化" + runDelta + "。");
@@ -444,7 +444,7 @@ namespace TalveVia.Application.ExcelTools
             // boundary resolve to the right segment.
             foreach (var segment in afterSegments.Where(item => item.SegmentIndex == 0))
             {
-                var record = new LegacyBiffLogicalRecord(0x00FC, segment.Payload, segment.RecordStreamOffset);
+                var record = new LegacyBiffLogicalRecord(LegacyWorkbookReader.SstId, segment.Payload, segment.RecordStreamOffset);
                 foreach (var continuation in afterSegments.Where(item => item.RecordStreamOffset == segment.RecordStreamOffset && item.SegmentIndex > 0).OrderBy(item => item.SegmentIndex)) record.Continues.Add(continuation.Payload);
                 afterRecords.Add(record);
             }
