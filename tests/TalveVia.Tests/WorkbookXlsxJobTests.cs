@@ -76,6 +76,12 @@ namespace TalveVia.Tests
             Assert.Contains(report.HiddenContent.Issues, issue => issue.Category == "隐藏工作表" && issue.Location == "Secret");
             Assert.Contains(report.IntegrityAnalysis.Issues, issue => issue.Code == "BROKEN_DEFINED_NAMES");
             Assert.Equal(new[] { "PRUNE_BROKEN_DEFINED_NAMES" }, report.RepairPlan.Actions.Select(action => action.Code));
+            // Two names joined by the range operator are both in use.
+            var ranged = WritePackage("<worksheet xmlns=\"" + Main + "\"><sheetData><row r=\"1\"><c r=\"A1\"><f>SUM(Start:Finish)</f><v>0</v></c></row></sheetData></worksheet>", string.Empty, new Dictionary<string, string>
+            {
+                ["xl/workbook.xml"] = "<workbook xmlns=\"" + Main + "\" xmlns:r=\"" + Relationships + "\"><sheets><sheet name=\"Data\" sheetId=\"1\" r:id=\"rId1\"/></sheets><definedNames><definedName name=\"Start\">Data!$B$1</definedName><definedName name=\"Finish\">Data!$B$3</definedName></definedNames></workbook>",
+            });
+            Assert.Empty(Diagnose(ranged).RepairPlan.Actions);
         }
 
         [Fact]

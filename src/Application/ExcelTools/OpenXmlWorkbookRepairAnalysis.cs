@@ -670,12 +670,17 @@ namespace TalveVia.Application.ExcelTools
                 // exclusion a sheet name such as Data could keep an unrelated defined name.
                 int before = start - 1;
                 while (before >= 0 && char.IsWhiteSpace(searchableExpression[before])) before--;
-                // A token counts only when it is not preceded by '#', ':' or ']' and not followed
-                // by '(', ':' or '!'. In "SUM(Data!A1:Total)" none of SUM, Data, A1 or Total
-                // retains a name.
+                // A token counts only when it is not preceded by '#' or ']', not followed by '(' or
+                // '!', and not the first sheet of a sheet range, as Jan in "SUM(Jan:Dec!A1)". In
+                // "SUM(Data!A1:Total)" only Total retains a name.
+                int rangeEnd = next + 1;
+                while (rangeEnd < searchableExpression.Length && IsNameCharacter(searchableExpression[rangeEnd])) rangeEnd++;
+                bool isFirstSheet = next < searchableExpression.Length && searchableExpression[next] == ':'
+                    && rangeEnd < searchableExpression.Length && searchableExpression[rangeEnd] == '!';
                 if (tokenIdentifiers.Contains(token)
-                    && (before < 0 || (searchableExpression[before] != '#' && searchableExpression[before] != ':' && searchableExpression[before] != ']'))
-                    && (next >= searchableExpression.Length || (searchableExpression[next] != '(' && searchableExpression[next] != ':' && searchableExpression[next] != '!')))
+                    && (before < 0 || (searchableExpression[before] != '#' && searchableExpression[before] != ']'))
+                    && (next >= searchableExpression.Length || (searchableExpression[next] != '(' && searchableExpression[next] != '!'))
+                    && !isFirstSheet)
                     yield return token;
             }
             if (nonTokenIdentifiersByFirstChar.Count == 0)
