@@ -58,7 +58,9 @@ namespace TalveVia.Tests
             hiddenRow.CreateCell(0).SetCellValue(3);
             hiddenRow.CreateCell(1).SetCellFormula("A3*2");
             hiddenRow.ZeroHeight = true;
-            workbook.CreateSheet("Secret");
+            // Three blank cells in a row are written as one MULBLANK record.
+            var blanks = workbook.CreateSheet("Secret").CreateRow(0);
+            for (int column = 0; column < 3; column++) blanks.CreateCell(column);
             workbook.SetSheetHidden(1, SheetState.Hidden);
             var path = TempFile("hidden.xls");
             Save(workbook, path);
@@ -70,6 +72,7 @@ namespace TalveVia.Tests
             var sheets = report.RepairPlan.SourceSnapshot.Worksheets;
             Assert.Equal(new[] { "Data", "Secret" }, sheets.Select(sheet => sheet.Name));
             Assert.Equal(4, sheets[0].StoredCellCount);
+            Assert.Equal(3, sheets[1].StoredCellCount);
             // Every byte of the Workbook stream, the shared strings in the globals included, is counted.
             long streamBytes;
             using (var stream = File.OpenRead(path)) streamBytes = ((DocumentEntry)new POIFSFileSystem(stream).Root.GetEntry("Workbook")).Size;
@@ -219,6 +222,13 @@ namespace TalveVia.Tests
             var sheet = LegacyWorkbookReader.Read(stream, issues).Sheets.Single();
             Assert.Equal(2, sheet.Type);
             Assert.Equal(1, sheet.HiddenState);
+            // A BIFF5 NAME has BIFF8's 14-byte header but no option byte, so "Rate" starts at 14.
+            var biff5 = Record(0x0809, 0x00, 0x05, 0x05, 0x00)
+                .Concat(Record(0x0018, new byte[] { 0, 0, 0, 4, 3, 0, 0, 0, 0, 0, 0, 0, 0, 0 }.Concat(Encoding.ASCII.GetBytes("Rate")).Concat(new byte[] { 0x1E, 5, 0 }).ToArray()))
+                .Concat(Record(0x000A)).ToArray();
+            var definedName = LegacyWorkbookReader.Read(biff5, issues).DefinedNames.Single();
+            Assert.Equal("Rate", definedName.Name);
+            Assert.Equal(new byte[] { 0x1E, 5, 0 }, definedName.DefinitionFormula);
 
             records = LegacyBiffRecordReader.Read(Record(0x003C, 1).Concat(Record(0x0203, 1, 2)).Concat(new byte[] { 0x06, 0x00, 0xFF }).ToArray(), issues);
             Assert.Equal(new ushort[] { 0x003C, 0x0203 }, records.Select(record => record.Id));

@@ -285,8 +285,8 @@ namespace TalveVia.Application.ExcelTools
             int nameBytes;
             if (model.BiffVersion >= 8 && data.Length >= 15)
             {
-                // In BIFF8 the option byte is at 14 and the name starts at 15. Older records put
-                // the name straight after the 6th byte, with no option byte.
+                // In BIFF8 the option byte is at 14 and the name starts at 15. BIFF5 records have
+                // the same 14-byte header and put the name straight after it, with no option byte.
                 nameStart = 15;
                 byte unicodeFlag = data[14];
                 nameBytes = (unicodeFlag & 0x01) != 0 ? lch * 2 : lch;
@@ -298,7 +298,7 @@ namespace TalveVia.Application.ExcelTools
             }
             else
             {
-                nameStart = 6;
+                nameStart = 14;
                 nameBytes = lch;
                 if (nameStart + nameBytes > data.Length) return;
                 name = model.StringEncoding.GetString(data, nameStart, nameBytes);
@@ -653,15 +653,10 @@ namespace TalveVia.Application.ExcelTools
             if (data.Length < 8) return;
             int row = LegacyBiffRecordReader.ReadUInt16(data, 0) + 1;
             ushort firstCol = LegacyBiffRecordReader.ReadUInt16(data, 2);
-            int entrySize = 6;
+            // The layout is a 4-byte row and column, then 2-byte xf entries, then 2 trailing bytes.
+            // A length of 12 gives 3 entries.
+            int entrySize = 2;
             int count = (data.Length - 6) / entrySize;
-            // A remainder that is not a multiple of 6 but is even switches to 2-byte entries. A
-            // length of 14 gives 8 % 6 = 2, so there are 4 entries of 2 bytes each.
-            if ((data.Length - 6) % entrySize != 0 && (data.Length - 6) % 2 == 0)
-            {
-                count = (data.Length - 6) / 2;
-                entrySize = 2;
-            }
             for (int i = 0; i < count; i++)
             {
                 int entryOffset = 4 + i * entrySize;

@@ -844,7 +844,7 @@ namespace TalveVia.Application.ExcelTools
             {
                 characterBytes = nameLength;
             }
-            int formulaOffset = (model.BiffVersion >= 8 && payload.Length >= 15 ? 15 : 6) + characterBytes;
+            int formulaOffset = (model.BiffVersion >= 8 && payload.Length >= 15 ? 15 : 14) + characterBytes;
             if (formulaLength <= 0 || (formulaOffset + formulaLength) > payload.Length)
             {
                 return null;
@@ -963,8 +963,8 @@ namespace TalveVia.Application.ExcelTools
 
         /// <summary>
         /// Resets any XF index at or above xfCount to 0. Record 520 keeps it at offset 16. Records
-        /// 189 and 190 keep one in each 6-byte slot after a 4-byte head, and other cell records
-        /// keep it at offset 4. Payloads too short for the field are returned unchanged.
+        /// 189 and 190 keep one in each 6-byte or 2-byte slot after a 4-byte head, and other cell
+        /// records keep it at offset 4. Payloads too short for the field are returned unchanged.
         /// </summary>
         private static byte[] NormalizeStyleIndexes(byte[] payload, ushort recordId, int xfCount)
         {
@@ -987,12 +987,14 @@ namespace TalveVia.Application.ExcelTools
             {
                 if (result.Length >= 8)
                 {
-                    // A 20-byte payload holds (20 - 6) / 6 = 2 slots, at offsets 4 and 10.
-                    int total = (result.Length - 6) / 6;
+                    // MULRK slots are 6 bytes and MULBLANK slots 2. A 20-byte MULRK payload holds
+                    // (20 - 6) / 6 = 2 slots, at offsets 4 and 10.
+                    int slotSize = recordId == LegacyWorkbookReader.MulBlankId ? 2 : 6;
+                    int total = (result.Length - 6) / slotSize;
                     for (int i = 0; i < total; i++)
                     {
-                        int offset = 4 + i * 6;
-                        if (offset + 6 > result.Length)
+                        int offset = 4 + i * slotSize;
+                        if (offset + slotSize > result.Length)
                         {
                             break;
                         }
