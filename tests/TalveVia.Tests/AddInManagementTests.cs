@@ -11,6 +11,11 @@ using TalveVia.Infrastructure.Registry;
 using Xunit;
 using Excel = Microsoft.Office.Interop.Excel;
 
+// Several classes add and delete keys under Excel's Addins key while the stand-in's Application
+// lists them; Mono's registry throws when a key goes away during that listing, so classes run
+// one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TalveVia.Tests
 {
     /// <summary>
